@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
             case "studio_scans_add_decoded":
                 {
                     var path = ApiPath(args, "", false); var bytes = await Task.Run(() => ApiReadLimitedFile(path, ScanReviewData.MaximumImportBytes), token);
-                    var decoded = await Task.Run(() => ScanDecoding.Read(bytes, 10), token); Dispatcher.Invoke(PersistDetachedApiState);
+                    var decoded = await Task.Run(() => ScanReviewCapture.Decode(bytes, "Image", path, token).Take(10).ToArray(), token); Dispatcher.Invoke(PersistDetachedApiState);
                     if (readOnly) return StudioApi.Text(new { decoded, analyses = decoded.Select(x => ScanReviewData.Analyse(x.Value)) });
                     // The caller must echo the index and source hash from a previous decode. If
                     // the image was replaced between the decode and the add, the hashes differ and
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
             case "studio_scans_undo": Scans.Undo(args.GetProperty("redo").GetBoolean()); return StudioApi.Text(ScanState());
             case "studio_scans_example": Scans.Change(ScanReviewData.Example(args.GetProperty("index").GetInt32()), Scans.Revision, true); return StudioApi.Text(ScanState());
             case "studio_scans_open":
-                { var path = ApiPath(args, ".scanreview", false); var checkedDocument = await Task.Run(() => { var document = ApiReadLimitedFile(path, ScanReviewData.MaximumHistoryBytes, true, false); var loaded = JsonSerializer.Deserialize<ScanReviewDocument>(document, StudioApi.Json) ?? throw new ArgumentException("Missing history document."); return new ScanReviewDocument(loaded.Records, loaded.ImportedSources); }, token); Dispatcher.Invoke(PersistDetachedApiState); Scans.Change(checkedDocument, Scans.Revision, true); return StudioApi.Text(ScanState()); }
+                { var path = ApiPath(args, ".scanreview", false); var checkedDocument = await Task.Run(() => { var document = ApiReadLimitedFile(path, ScanReviewData.MaximumHistoryBytes, true, false); var loaded = JsonSerializer.Deserialize<ScanReviewDocument>(document, StudioApi.Json) ?? throw new ArgumentException("Missing history document."); return ScanReviewData.Empty() with { Records = loaded.Records, ImportedSources = loaded.ImportedSources }; }, token); Dispatcher.Invoke(PersistDetachedApiState); Scans.Change(checkedDocument, Scans.Revision, true); return StudioApi.Text(ScanState()); }
             // Saving never overwrites; an existing file or folder at the path is an error.
             case "studio_scans_save":
                 { var path = ApiPath(args, ".scanreview", true); if (File.Exists(path) || Directory.Exists(path)) throw new ArgumentException("Choose a new history filename; existing files are preserved."); var document = Scans.Document; await Task.Run(() => Scans.Export(path, document, Scans.Revision), token); return StudioApi.Text(new { path, revision = Scans.Revision }); }
@@ -180,6 +180,28 @@ public sealed partial class MainWindow : Window
     }
 
     ScanReviewStore Scans => scanStore ??= new ScanReviewStore(Path.Combine(Persistence.Root, "ScanReview", "active.scanreview"));
+    /// <summary>
+    /// Saves the scanner window's unapplied review-note draft before an automation call changes
+    /// the history under it, so the user's typing is kept on disk.
+    /// </summary>
+    void PersistDetachedApiState() => scanWindow?.SaveDraft();
+    /// <summary>
+    /// Reads a whole automation file of at most max bytes. Links, empty files where they are not
+    /// allowed, and text that is not strict UTF-8 are refused.
+    /// </summary>
+    static byte[] ApiReadLimitedFile(string path, long max, bool text = false, bool allowEmpty = true)
+    {
+        var info = new FileInfo(path);
+        if (!info.Exists) throw new ArgumentException("Choose an existing file inside the automation folder.");
+        if ((info.Attributes & FileAttributes.ReparsePoint) != 0) throw new ArgumentException("Linked files are not accepted.");
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (stream.Length > max) throw new ArgumentException($"The file exceeds {max:N0} bytes.");
+        if (stream.Length == 0 && !allowEmpty) throw new ArgumentException("The file is empty.");
+        var bytes = new byte[stream.Length];
+        stream.ReadExactly(bytes);
+        if (text) _ = new System.Text.UTF8Encoding(false, true).GetString(bytes);
+        return bytes;
+    }
     void InitializeScanReview(Menu menu)
     {
         menu.Items.Add(Item("Barcode / QR safety scanner", ShowScanReview, true));

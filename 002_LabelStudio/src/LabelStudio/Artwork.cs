@@ -183,7 +183,7 @@ public static class Artwork
                 objectShapes.Add((o, boundsGeometry));
                 var stroke = Parse(o.Colour);
                 var fill = Parse(o.Fill);
-                string value = o.Kind is ObjectKind.Text or ObjectKind.QR or ObjectKind.Barcode128 ? Plans.Expand(o.Text, allocation) : "";
+                string value = o.Kind is ObjectKind.Text or ObjectKind.QR or ObjectKind.Code128 ? Plans.Expand(o.Text, allocation) : "";
                 if (o.Kind == ObjectKind.Text)
                 {
                     var formatted = Format(value, o);
@@ -198,7 +198,7 @@ public static class Artwork
                     AddInk(geometry, stroke, j, art, rotation);
                     if (!Contains(bar, Move(geometry, rotation))) art.Issues.Add(new Issue($"Row {allocation.SourceRow}, {o.Name}: text crosses the text artbox / safe area. Move it inward.", true));
                 }
-                else if (o.Kind is ObjectKind.QR or ObjectKind.Barcode128)
+                else if (o.Kind is ObjectKind.QR or ObjectKind.Code128)
                 {
                     bool qr = o.Kind == ObjectKind.QR;
                     var code = Encode(value, qr);

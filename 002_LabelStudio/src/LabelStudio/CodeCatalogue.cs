@@ -153,7 +153,7 @@ public static class CodeCatalogue
         // Symbology, which are set next.
         job.Records=rows.Select(r=>new DataRecord{Key=r.Id,Selected=true,Quantity=1,Fields=r.Fields.ToDictionary(x=>"Field:"+x.Key,x=>x.Value,StringComparer.OrdinalIgnoreCase)}).ToList(); for(int i=0;i<rows.Count;i++) { var f=job.Records[i].Fields; f["Code"]=rows[i].Code;f["Asset"]=rows[i].Code;f["Name"]=rows[i].Title;f["Symbology"]=rows[i].Symbology; }
         // Every barcode object prints the record's code through the {Code} placeholder.
-        job.Objects=Templates.Build(qr?"Inventory · QR":"Tools · Code 128",stock,false); foreach(var o in job.Objects) if(o.Kind is ObjectKind.Code128 or ObjectKind.Qr) o.Text="{Code}";
+        job.Objects=Templates.Build(qr?"Inventory · QR":"Tools · Code 128",stock,false); foreach(var o in job.Objects) if(o.Kind is ObjectKind.Code128 or ObjectKind.QR) o.Text="{Code}";
         var issues=Artwork.Check(Plans.Freeze(job)); if(issues.Count>0) throw new ArgumentException("The selected label template needs correction: "+string.Join("; ",issues.Take(5).Select(x=>x.Message))); return job;
     }
 }

@@ -1,5 +1,8 @@
 namespace LabelStudio;
 
+/// <summary>What a design object draws; Text comes first so a new object defaults to text.</summary>
+public enum ObjectKind { Text, QR, Code128, Image, Rectangle, Ellipse, Line }
+
 public sealed class DesignObject
 {
     /// <summary>

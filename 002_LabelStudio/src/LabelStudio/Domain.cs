@@ -100,6 +100,9 @@ public sealed record TextArtBox(double X, double Y, double Width, double Height)
     public Rect Rect() => new(X, Y, Width, Height);
 }
 
+/// <summary>How the output is inked; the order matches LayoutSettings.ColourNames, whose index is cast to it.</summary>
+public enum InkMode { Colour, Greyscale, BlackAndWhite, Cmyk }
+
 public sealed class LabelJob
 {
     public int Schema { get; set; } = 1;

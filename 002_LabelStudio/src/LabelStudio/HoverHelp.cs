@@ -68,7 +68,7 @@ public static class HoverHelp {
    }
   }
   // Topic is 1-based, hence the minus one.
-  var sections=HelpDocuments.Sections(Localisation.Language); return Localisation.T(caption)+"\n\n"+sections.ElementAtOrDefault(Topic(caption)-1).Text;
+  var sections=HelpDocuments.Sections(Localisation.Language); return Localisation.T(caption)+"\n\n"+sections.ElementAtOrDefault(Topic(caption)-1).Body;
  }
  /// <summary>
  /// The text is built at opening time, so a language change shows on the next hover. Empty captions
@@ -80,7 +80,7 @@ public static class HoverHelp {
    var sections = HelpDocuments.Sections(code);
    // Each language needs exactly 21 sections titled 01 to 21, none shorter than 120 characters, or
    // 60 for zh-Hans.
-   if (sections.Count == 21 && !sections.Any(section => section.Text.Length < (code == "zh-Hans" ? 60 : 120)) &&
+   if (sections.Count == 21 && !sections.Any(section => section.Body.Length < (code == "zh-Hans" ? 60 : 120)) &&
     sections.Select(section => section.Title[..2]).SequenceEqual(Enumerable.Range(1, 21).Select(number => number.ToString("00")))) continue;
    throw new Exception("Incomplete operator manual: " + code);
   }

@@ -10,7 +10,6 @@ namespace LabelStudio;
 
 public sealed partial class MainWindow
 {
-    enum PaintTool { Select, Sample, Fill }
     UIElement DesignTab()
     {
         var root = new DockPanel();

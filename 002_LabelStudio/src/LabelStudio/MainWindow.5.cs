@@ -304,15 +304,15 @@ public sealed partial class MainWindow : Window
     {
         // The last match in Editing wins. The test uses the unrotated rectangle, so rotation is
         // ignored when hitting.
-        var hit = Editing.LastOrDefault(o => o.Visible && !o.IsBackground && p.X >= o.X && p.Y >= o.Y && p.X <= o.X + o.Width && p.Y <= o.Y + o.Height);
+        var hit = Editing.LastOrDefault(o => !o.Hidden && !o.Locked && p.X >= o.X && p.Y >= o.Y && p.X <= o.X + o.Width && p.Y <= o.Y + o.Height);
         selecting = true;
         // Without Ctrl, clicking an object that is already selected keeps the selection, so a
         // multi-selection can be dragged.
         if (!additive && (hit == null || !Selected.Contains(hit))) layers.SelectedItems.Clear();
-        // A hit on a grouped object selects every visible, non-background member of the group. An
+        // A hit on a grouped object selects every visible, unlocked member of the group. An
         // empty Group means ungrouped, so only the hit object is added.
         if (hit != null)
-            foreach (var o in Editing.Where(x => x.Visible && !x.IsBackground && x.Group == hit.Group && (hit.Group != "" || x == hit)).ToList())
+            foreach (var o in Editing.Where(x => !x.Hidden && !x.Locked && x.Group == hit.Group && (hit.Group != "" || x == hit)).ToList())
                 if (!layers.SelectedItems.Contains(o)) layers.SelectedItems.Add(o);
         selecting = false;
         BuildInspector(); designView.InvalidateVisual(); return hit;
@@ -339,7 +339,7 @@ public sealed partial class MainWindow : Window
     {
         var p = DesignPoint(e);
         mouseCoordinates.Text = $"X: {Number(p.X)} {Units}    Y: {Number(p.Y)} {Units}";
-        if (paintTool != PaintTool.None) { designView.Cursor = Cursors.Cross; return; }
+        if (paintTool != PaintTool.Select) { designView.Cursor = Cursors.Cross; return; }
         if (e.LeftButton != MouseButtonState.Pressed)
         {
             int handle = HandleAt(p);

@@ -127,8 +127,8 @@ internal void VerifyDg149Feedback(string path,List<string> checks)
    automation.Stop();try
    {
     var window=OwnedWindows.OfType<Window>().Single(w=>w.Title==Localisation.T("If it only did…"));
-    var box=FindVisualChildren<TextBox>(window).First();box.Text="soft dialogue draft";
-    var buttons=FindVisualChildren<Button>(window).Where(b=>b.Content as string==Localisation.T("Save feedback")).ToArray();
+    var box=Descendants(window).OfType<TextBox>().First();box.Text="soft dialogue draft";
+    var buttons=Descendants(window).OfType<Button>().Where(b=>b.Content as string==Localisation.T("Save feedback")).ToArray();
     // The index is clamped, so a dialog with a single "Save feedback" button is used for both the
     // normal and the failing run.
     var button=buttons[Math.Min(fail?1:0,buttons.Length-1)];
@@ -248,4 +248,13 @@ private void InstallLicenceRenewal(Action paint)
  Activated+=async(_,_)=>{if(!closed)await renewal.Tick();};
  Closed+=(_,_)=>{closed=true;timer.Stop();};
 }
+/// <summary>
+/// The renewal controller's own timer does the checking; this lets other callers run the same
+/// check. With automatic checks suppressed there is no controller, so nothing is called.
+/// </summary>
+private Task TickLicenceAsync()=>renewal?.Tick()??Task.CompletedTask;
+/// <summary>
+/// Shows the renewal state on the registration menu.
+/// </summary>
+private void RefreshRegistration(MenuItem account)=>account.ToolTip=renewal?.Status??"Automatic registration checks are off for this run.";
 }

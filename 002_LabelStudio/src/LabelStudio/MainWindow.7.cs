@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window {
     var help=new MenuItem{Header=Localisation.Caption("Help")};
     menu.Items.Add(help);
     var hover=new MenuItem{Header=Localisation.Caption("Hover help"),IsCheckable=true,IsChecked=HoverHelp.Enabled};
-    hover.Click+=(_,_)=>HoverHelp.Enabled=hover.IsChecked;help.SubmenuOpened+=(_,_)=>hover.IsChecked=HoverHelp.Enabled;
+    hover.Click+=(_,_)=>HoverHelp.Set(hover.IsChecked);help.SubmenuOpened+=(_,_)=>hover.IsChecked=HoverHelp.Enabled;
     help.Items.Add(hover);help.Items.Add(Item("Operator manual (F1)",Guide,true));
     help.Items.Add(Item("Detailed English reference",()=>new OperatorManualWindow("OPERATING-GUIDE.md","Detailed English reference"){Owner=this}.Show(),true));
     help.Items.Add(Item("Test for updates",async()=>{try{var result=await LicensingClient.CheckUpdates();MessageBox.Show(this,result,"PRINT LABEL STUDIO");}catch(Exception ex){MessageBox.Show(this,"Update check failed: "+ex.Message,"PRINT LABEL STUDIO");}},true));

@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
         var history=new StackPanel(); history.Children.Add(UI.Text("Production history",22,true)); history.Children.Add(UI.Text("Frozen records distinguish an export, a submitted print request and your confirmation that labels physically printed.",12)); history.Children.Add(historyList);
         // Setting the fingerprint after Change makes Plan() return this stored plan rather than
         // freezing a new one.
-        history.Children.Add(UI.Button("Inspect selected plan",()=>{if(historyList.SelectedItem is HistoryItem h){var p=Persistence.Read<JobPlan>(h.Path);Change(()=>Job=Persistence.Clone(p.Job),clear:true);frozen=p;frozenFingerprint=Persistence.Fingerprint(Job);RefreshPrint();status.Text="Inspecting frozen plan "+p.PlanId+". Editing creates a new plan.";}}));
+        history.Children.Add(UI.Button("Inspect selected plan",()=>{if(historyList.SelectedItem is HistoryItem h){var p=Persistence.Read<JobPlan>(h.Path);Change(()=>Job=Persistence.Clone(p.Job),true);frozen=p;frozenFingerprint=Persistence.Fingerprint(Job);RefreshPrint();status.Text="Inspecting frozen plan "+p.PlanId+". Editing creates a new plan.";}}));
         history.Children.Add(UI.Button("Reprint selected records…",Reprint));
         history.Children.Add(UI.Button("Confirm physically produced",()=>{if(historyList.SelectedItem is HistoryItem h){var p=Persistence.Read<JobPlan>(h.Path);var text=UI.Ask(this,"Physical production","Record what you checked (for example all five sheets, alignment and barcode scans). This records your confirmation.","");if(text==null)return;Persistence.Event(p,"User-confirmed physical production",text);RefreshHistory();}}));
         // The folder must lie under the History root. The trailing separator stops a sibling such
@@ -104,14 +104,14 @@ public sealed partial class MainWindow : Window
         // Device pixels become millimetres at 96/25.4*Zoom pixels per mm, about 2.08 at zoom 0.55.
         // The inverted feed transform maps the point back to stock coordinates for hit-testing.
         // Remove returns false when the position was not excluded, so one click toggles it.
-        sheetView.MouseLeftButtonDown += (_,e)=>{ if(sheetView.Art==null)return; var p=e.GetPosition(sheetView); p=new Point(p.X/(96/25.4*sheetView.Zoom),p.Y/(96/25.4*sheetView.Zoom)); var transform=Plans.Feed(Job);transform.Invert();p=transform.Transform(p); var slots=Job.Stock.Positions();int index=slots.FindIndex(s=>new Rect(s.X,s.Y,s.Width,s.Height).Contains(p)); if(index>=0)Change(()=>{if(!Job.ExcludedPositions.Remove(index))Job.ExcludedPositions.Add(index);},clear:true); };
+        sheetView.MouseLeftButtonDown += (_,e)=>{ if(sheetView.Art==null)return; var p=e.GetPosition(sheetView); p=new Point(p.X/(96/25.4*sheetView.Zoom),p.Y/(96/25.4*sheetView.Zoom)); var transform=Plans.Feed(Job);transform.Invert();p=transform.Transform(p); var slots=Job.Stock.Positions();int index=slots.FindIndex(s=>new Rect(s.X,s.Y,s.Width,s.Height).Contains(p)); if(index>=0)Change(()=>{if(!Job.ExcludedPositions.Remove(index))Job.ExcludedPositions.Add(index);},true); };
         return root;
     }
     private void RefreshPrint() {
         printControls.Children.Clear(); printControls.Children.Add(UI.Text("Preview every sheet",24,true)); printControls.Children.Add(planInfo); printControls.Children.Add(preflight);
         // Next sheet increments without a bound, and the clamp here pulls the page back. With zero
         // pages Math.Clamp throws because min exceeds max, which lands in the error branch.
-        try { var plan=Plan(); printPage=Math.Clamp(printPage,0,plan.PageCount-1);sheetView.Art=Artwork.Page(plan,printPage,detailed:true,outline:false,coordinateLabels:true);sheetView.Paper=Artwork.Parse(Job.SubstrateColour);sheetView.Refresh();planInfo.Text=$"{plan.Labels.Count} labels requested\n{plan.PageCount} sheets required\n{plan.Unused} unused positions\nSheet {printPage+1} of {plan.PageCount} · {plan.Job.Stock.SheetName}\n{LayoutSettings.ColourNames[(int)plan.Job.Ink]} · bleed {plan.Job.Bleed:0.##} mm\n{plan.PlanId} · {(plan.Job.Calibration.Applied?"calibrated for "+plan.Job.Calibration.Name:"uncalibrated")}";var issues=sheetView.Art.Issues;preflight.Text=issues.Count==0?"This page has no layout errors. Export and print check every page.":string.Join("\n",issues.Take(5).Select(i=>i.Message));preflight.Foreground=issues.Count>0?Brushes.Firebrick:Brushes.DarkGreen; } catch(Exception ex){planInfo.Text="The plan needs attention";preflight.Text=ex.Message;preflight.Foreground=Brushes.Firebrick;sheetView.Art=null;sheetView.Refresh();}
+        try { var plan=Plan(); printPage=Math.Clamp(printPage,0,plan.PageCount-1);sheetView.Art=Artwork.Page(plan,printPage,true,false,true);sheetView.Paper=Artwork.Parse(Job.SubstrateColour);sheetView.Refresh();planInfo.Text=$"{plan.Labels.Count} labels requested\n{plan.PageCount} sheets required\n{plan.Unused} unused positions\nSheet {printPage+1} of {plan.PageCount} · {plan.Job.Stock.SheetName}\n{LayoutSettings.ColourNames[(int)plan.Job.Ink]} · bleed {plan.Job.Bleed:0.##} mm\n{plan.PlanId} · {(plan.Job.Calibration.Applied?"calibrated for "+plan.Job.Calibration.Name:"uncalibrated")}";var issues=sheetView.Art.Issues;preflight.Text=issues.Count==0?"This page has no layout errors. Export and print check every page.":string.Join("\n",issues.Take(5).Select(i=>i.Message));preflight.Foreground=issues.Count>0?Brushes.Firebrick:Brushes.DarkGreen; } catch(Exception ex){planInfo.Text="The plan needs attention";preflight.Text=ex.Message;preflight.Foreground=Brushes.Firebrick;sheetView.Art=null;sheetView.Refresh();}
         // Offline bypass toggle
         if (LicensingClient.OfflineBypassAvailable)
         {
@@ -133,16 +133,16 @@ public sealed partial class MainWindow : Window
         printControls.Children.Add(UI.Button("Export identifier manifest CSV…",()=>{var plan=Plan();var dialog=new SaveFileDialog{Filter="CSV manifest|*.csv",FileName=plan.PlanId+"-manifest.csv"}; if(dialog.ShowDialog(this)==true){File.WriteAllText(dialog.FileName,Plans.Manifest(plan),new System.Text.UTF8Encoding(true));Persistence.Event(plan,"Manifest exported",Path.GetFileName(dialog.FileName));RefreshHistory();}}));
         // Position selection
         printControls.Children.Add(UI.Text("Positions on a fresh sheet",17,true)); printControls.Children.Add(UI.Text("Click a label to include/exclude that position on every sheet. Outlines show only in this preview and proof PDFs. Selected positions do not make re-feeding partly peeled sheets safe; some Brother models prohibit it.",12));
-        printControls.Children.Add(UI.Button("Use all positions",()=>Change(()=>Job.ExcludedPositions.Clear(),clear:true)));
+        printControls.Children.Add(UI.Button("Use all positions",()=>Change(()=>Job.ExcludedPositions.Clear(),true)));
         // Positions are stored 0-based and shown 1-based.
         var excluded=UI.Field(printControls,"Excluded positions (1-based, comma separated)",string.Join(",", Job.ExcludedPositions.OrderBy(i=>i).Select(i=>i+1)));
         // A non-numeric entry makes int.Parse throw inside Change. Duplicates are dropped.
-        printControls.Children.Add(UI.Button("Apply position selection",()=>Change(()=>Job.ExcludedPositions=excluded.Text.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).Select(v=>int.Parse(v)-1).Distinct().ToList(),clear:true)));
+        printControls.Children.Add(UI.Button("Apply position selection",()=>Change(()=>Job.ExcludedPositions=excluded.Text.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).Select(v=>int.Parse(v)-1).Distinct().ToList(),true)));
         // Estimate
-        printControls.Children.Add(UI.Text("Cost estimate",17,true)); var sheetCost=UI.Field(printControls,"Your cost per blank sheet",Job.SheetCost.ToString());var printCost=UI.Field(printControls,"Your printing cost per sheet",Job.PrintingCost.ToString()),currency=UI.Field(printControls,"Currency",Job.Currency);
+        printControls.Children.Add(UI.Text("Cost estimate",17,true)); var sheetCost=UI.Field(printControls,"Your cost per blank sheet",Job.SheetCost.ToString());var printCost=UI.Field(printControls,"Your printing cost per sheet",Job.PrintingCost.ToString());var currency=UI.Field(printControls,"Currency",Job.Currency);
         // The negative check runs after assignment but inside the Change action. Parsing uses the
         // current culture's decimal format.
-        printControls.Children.Add(UI.Button("Calculate estimate",()=>{Change(()=>{Job.SheetCost=decimal.Parse(sheetCost.Text);Job.PrintingCost=decimal.Parse(printCost.Text);Job.Currency=currency.Text;if(Job.SheetCost<0||Job.PrintingCost<0)throw new ArgumentException("Costs cannot be negative.");},clear:true);status.Text=$"Estimate: {Plan().Estimate:0.00} {Job.Currency} using your per-sheet costs. No toner usage is inferred.";}));
+        printControls.Children.Add(UI.Button("Calculate estimate",()=>{Change(()=>{Job.SheetCost=decimal.Parse(sheetCost.Text);Job.PrintingCost=decimal.Parse(printCost.Text);Job.Currency=currency.Text;if(Job.SheetCost<0||Job.PrintingCost<0)throw new ArgumentException("Costs cannot be negative.");},true);status.Text=$"Estimate: {Plan().Estimate:0.00} {Job.Currency} using your per-sheet costs. No toner usage is inferred.";}));
         RefreshHistory();
     }
     /// <summary>
@@ -183,7 +183,7 @@ public sealed partial class MainWindow : Window
         // Every ink element on every page is clipped to its label, moved by the label transform,
         // and must lie inside the imageable area. Image ink is tested by its bounding box. The
         // first element outside throws.
-        for(int page=0;page<plan.PageCount;page++) foreach(var art in Artwork.Page(plan,page,detailed:false,outline:false,coordinateLabels:true).Labels) foreach(var element in art.Ink) { var shape=element is VectorInk v?v.Shape:Artwork.Move(new RectangleGeometry(((ImageInk)element).Box),((ImageInk)element).Transform); var clipped=Geometry.Combine(shape,art.Clip,GeometryCombineMode.Intersect,null); if(!Artwork.Contains(imageableArea,Artwork.Move(clipped,art.Transform)))throw new ArgumentException($"Sheet {page+1}, position {art.Position+1}: artwork reaches outside this printer's imageable area after calibration. Move the artwork inward or use a suitable printer.");} 
+        for(int page=0;page<plan.PageCount;page++) foreach(var art in Artwork.Page(plan,page,false,false,true).Labels) foreach(var element in art.Ink) { var shape=element is VectorInk v?v.Shape:Artwork.Move(new RectangleGeometry(((ImageInk)element).Box),((ImageInk)element).Transform); var clipped=Geometry.Combine(shape,art.Clip,GeometryCombineMode.Intersect,null); if(!Artwork.Contains(imageableArea,Artwork.Move(clipped,art.Transform)))throw new ArgumentException($"Sheet {page+1}, position {art.Position+1}: artwork reaches outside this printer's imageable area after calibration. Move the artwork inward or use a suitable printer.");} 
     }
     /// <summary>
     /// Same licensing gate as ExportPdf, awaited before anything is sent to the printer.

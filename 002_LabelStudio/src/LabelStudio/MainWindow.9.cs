@@ -109,8 +109,8 @@ public sealed partial class MainWindow : Window
         // The record list must reject replacing an element, even with a copy that changes only one
         // field.
         ExpectFailure(() => doc.Records[0] = doc.Records[0] with { Value = "changed" }, "captured value immutable");
-        ExpectFailure(() => doc.Records[0] = doc.Records[0] with { Source = "changed" }, "source immutable");
-        ExpectFailure(() => doc.Records[0] = doc.Records[0] with { CapturedAtUtc = DateTimeOffset.UnixEpoch }, "capture time immutable");
+        ExpectFailure(() => doc.Records[0] = doc.Records[0] with { SourceReference = "changed" }, "source immutable");
+        ExpectFailure(() => doc.Records[0] = doc.Records[0] with { CapturedUtc = DateTimeOffset.UnixEpoch.ToString("O") }, "capture time immutable");
         var store = new ScanReviewStore(Path.Combine(files, "recovery.scanreview")); store.Change(doc, store.Revision, true); var revision = store.Revision;
         store.Change(ScanReviewData.Upsert(doc, doc.Records[0] with { Title = "reviewed café", Reviewed = true }), revision, true);
         // Undo must return to the exact revision from before the review; redo must restore the

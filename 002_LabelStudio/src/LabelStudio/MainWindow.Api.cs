@@ -60,7 +60,7 @@ public sealed partial class MainWindow
           // Enum.TryParse also accepts numeric strings that name no member, so IsDefined rejects
           // those values.
           if (!Enum.TryParse<InkMode>(args.GetProperty("colour").GetString(), out var mode) || !Enum.IsDefined(mode)) throw new ArgumentException("Invalid colour mode.");
-          Change(() => { Job.TextArea = area; Job.Colour = mode; });
+          Change(() => { Job.TextArea = area; Job.Ink = mode; });
           break;
         }
       case "studio_fit":
@@ -204,7 +204,7 @@ public sealed partial class MainWindow
     Duplicate();
     // Duplicating a two-object group yields four objects, with only the two copies selected.
     if(Job.Objects.Count!=4 || Selected.Count!=2) throw new Exception("Duplicate group failed");
-    Undo(record:false);
+    Undo(false);
     if(Job.Objects.Count!=2) throw new Exception("Undo duplicate failed");
     RefreshAll();
     SelectObjects(Job.Objects);UngroupSelected();
@@ -266,7 +266,7 @@ public sealed partial class MainWindow
     if(Math.Abs(Job.Objects[0].Height/Job.Objects[0].Width-666.666/1000)>0.002)
       throw new Exception("Restore image proportions failed");
     FitSelection(true,false); double oldWidth=Job.Objects[0].Width; SizeSelection(1.05);
-    Undo(record:false); if(Math.Abs(Job.Objects[0].Width-oldWidth)>0.001) throw new Exception("Undo artwork scale failed");
+    Undo(false); if(Math.Abs(Job.Objects[0].Width-oldWidth)>0.001) throw new Exception("Undo artwork scale failed");
     SelectObjects(Job.Objects);AlignArea(1,1);FitView();
     SaveUi(Path.Combine(path,"ui-product-fit-v031.png"));
     File.WriteAllBytes(Path.Combine(path,"oval-product-fit.pdf"),PdfOutput.Create(Plans.Freeze(Job),false,false));
@@ -292,11 +292,11 @@ public sealed partial class MainWindow
       7,7,96,96,System.Windows.Media.PixelFormats.Bgra32,null,initialPixels,7*4)));
     using var sourceStream=new MemoryStream(); sourceEncoder.Save(sourceStream);
     byte[] sourcePng=sourceStream.ToArray();
-    byte[] pure=DecodePixels(ImageTransparency.RemoveOutsideWhite(sourcePng,0));
+    byte[] pure=ConvertToStraightBgra(ImageTransparency.RemoveOutsideWhite(sourcePng,0));
     // With threshold 0, pixel 0 (240 grey) stays opaque and pixel 1 (pure white) becomes
     // transparent. Alpha is every fourth byte.
     if(pure[3]!=255 || pure[7]!=0) throw new Exception("Pure-white threshold failed");
-    byte[] outsideOnly=DecodePixels(ImageTransparency.RemoveOutsideWhite(sourcePng,20));
+    byte[] outsideOnly=ConvertToStraightBgra(ImageTransparency.RemoveOutsideWhite(sourcePng,20));
     // Worked indices for a 20 threshold: byte 3 is pixel 0, the 240 grey, which is now removed.
     // Byte 99 is pixel 24, the enclosed white centre, which must stay. Byte 35 is pixel 8, a ring
     // corner, which must stay.
@@ -329,9 +329,9 @@ public sealed partial class MainWindow
       throw new Exception("Original or shared image changed");
     Persistence.Save(Path.Combine(path,"transparency.labeljob"),Job);
     var restored=Persistence.Read<LabelJob>(Path.Combine(path,"transparency.labeljob"));
-    var restoredPixels=DecodePixels(Convert.FromBase64String(restored.Assets[restored.Objects[0].AssetId]));
+    var restoredPixels=ConvertToStraightBgra(Convert.FromBase64String(restored.Assets[restored.Objects[0].AssetId]));
     if(restoredPixels[3]!=0) throw new Exception("Transparency did not persist");
-    Undo(record:false);if(Job.Objects[0].AssetId!="source.png")throw new Exception("Transparency undo failed");
+    Undo(false);if(Job.Objects[0].AssetId!="source.png")throw new Exception("Transparency undo failed");
   }
   internal void VerifyRoutes(string path)
   {
@@ -358,7 +358,7 @@ public sealed partial class MainWindow
     // The leading zeros in "00007" must survive import, save and reload as the identifier.
     var table=DataImport.Csv("Asset,Name\n00007,Tool A\n00008,Tool B\n");
     Job.Records=table.Records;Job.IdField="Asset";
-    Job.Objects=Templates.Build("Inventory · QR",Job.Stock,codes:false);
+    Job.Objects=Templates.Build("Inventory · QR",Job.Stock,false);
     RefreshData();
     Plans.Freeze(Job);
     Persistence.Save(Path.Combine(path,"advanced-import.labeljob"),Job);

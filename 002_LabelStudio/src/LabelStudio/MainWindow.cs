@@ -50,13 +50,13 @@ public sealed partial class MainWindow : Window
         case"studio_codes_delete":codeSession.Replace(CodeCatalogue.Delete(codeSession.Document,args.GetProperty("ids").EnumerateArray().Select(x=>x.GetString()!)));break;
         case"studio_codes_undo":codeSession.Undo(args.GetProperty("redo").GetBoolean());break;
         case"studio_codes_open":
-            string openPath=Resource(args,".codesdb",false);
+            string openPath=ApiPath(args,".codesdb",false);
             // The revision is checked again after the awaited open. If the session changed while
             // the file was being read, the call fails instead of replacing that change with the
             // opened document.
             var opened=await Task.Run(()=>CodeCatalogue.Open(openPath),token);CheckCodeRevision(args,readOnly);codeSession.Opened(openPath,opened);break;
         case"studio_codes_save":
-            string savePath=Resource(args,".codesdb",true);var doc=codeSession.Document;long expected=savePath.Equals(codeSession.PathName,StringComparison.OrdinalIgnoreCase)?codeSession.SavedRevision:0;
+            string savePath=ApiPath(args,".codesdb",true);var doc=codeSession.Document;long expected=savePath.Equals(codeSession.PathName,StringComparison.OrdinalIgnoreCase)?codeSession.SavedRevision:0;
             // With expected revision 0, an existing file is never overwritten. To update it, open
             // it first so its saved revision is known.
             if(expected==0&&File.Exists(savePath))throw new ArgumentException("Choose a new filename or open the catalogue before updating it.");
@@ -65,13 +65,13 @@ public sealed partial class MainWindow : Window
             // the write.
             long savedRevision=await Task.Run(()=>CodeCatalogue.Save(savePath,doc,expected,token),token);codeSession.Saved(savePath,savedRevision,revision);break;
         case"studio_codes_import":
-            string importPath=Resource(args,"",false);string ext=Path.GetExtension(importPath).ToLowerInvariant();
+            string importPath=ApiPath(args,"",false);string ext=Path.GetExtension(importPath).ToLowerInvariant();
             if(ext is not(".csv"or".xlsx"))throw new ArgumentException("Choose CSV or XLSX catalogue data.");
             // Single throws unless the workbook has exactly one sheet, so a multi-sheet XLSX is
             // refused rather than silently importing one of its sheets.
             var imported=await Task.Run(()=>CodeCatalogue.Import(ext==".csv"?Tabular.ReadCsv(importPath,null,',',token):Tabular.ReadXlsx(importPath,Tabular.ListSheets(importPath).Single().Name,token)),token);CheckCodeRevision(args,readOnly);codeSession.New(imported);break;
         case"studio_codes_export":
-            string outputPath=Resource(args,"",true);string outputExt=Path.GetExtension(outputPath).ToLowerInvariant();
+            string outputPath=ApiPath(args,"",true);string outputExt=Path.GetExtension(outputPath).ToLowerInvariant();
             if(outputExt is not(".csv"or".xlsx"))throw new ArgumentException("Choose CSV or XLSX catalogue data.");
             // The output may not be an existing file, any imported source, or the open catalogue
             // path. Export therefore never overwrites data it came from.
@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
             await LicensingClient.RequireProduction();CheckCodeRevision(args,readOnly);var table=CodeCatalogue.Table(codeSession.Document);await Task.Run(()=>{if(outputExt==".csv")Tabular.WriteCsv(outputPath,table,false,CancellationToken.None);else Tabular.WriteXlsx(outputPath,table,CancellationToken.None);},token);
             return StudioApi.Text(new{path=outputPath,revision});
         case"studio_codes_decode":
-            string image=Resource(args,"",false);var decoded=await Task.Run(()=>CodeScan.Image(image,token),token);CheckCodeRevision(args,readOnly);
+            string image=ApiPath(args,"",false);var decoded=await Task.Run(()=>CodeScan.Image(image,token),token);CheckCodeRevision(args,readOnly);
             return StudioApi.Text(new{values=decoded,reviewRequired=true,executed=false});
         case"studio_codes_labels":
             if(args.GetProperty("expectedRevision").GetString()!=Persistence.Fingerprint(Job))throw new ArgumentException("The label job changed. Read studio_get_state before handoff.");
@@ -94,6 +94,15 @@ public sealed partial class MainWindow : Window
         // revision, so the client can send it as expectedRevision next time.
         return StudioApi.Text(CodeState());
     }
+    /// <summary>
+    /// The catalogue's revision and document, as studio_codes_state returns them; compare ScanState.
+    /// </summary>
+    object CodeState()=>new{revision=codeSession.Revision,document=codeSession.Document,path=codeSession.PathName,dirty=codeSession.Dirty};
+    /// <summary>
+    /// Editing tools must send the catalogue's current revision. studio_codes_labels sends it as
+    /// expectedCodeRevision, because its expectedRevision names the label job.
+    /// </summary>
+    void CheckCodeRevision(JsonElement args,bool readOnly){if(readOnly)return;var sent=args.TryGetProperty("expectedCodeRevision",out var code)?code:args.TryGetProperty("expectedRevision",out var revision)?revision:default;if(sent.ValueKind!=JsonValueKind.String||sent.GetString()!=codeSession.Revision)throw new ArgumentException("The code catalogue changed. Read studio_codes_state and send its revision as expectedRevision.");}
     /// <summary>
     /// Closing is cancelled if the catalogue window refuses or throws, so unsaved catalogue work is
     /// not lost.

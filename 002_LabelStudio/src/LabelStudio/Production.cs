@@ -9,7 +9,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
-using Interchange;
+using DesktopInterchange;
 namespace LabelStudio;
 public sealed record LicenceLease(int Version,string Product,string LicenceId,string ActivationId,string Device,string Kind,long IssuedAt,long LeaseExpiresAt,long?LicenceExpiresAt,string Customer);
 public sealed class LicenceCache

@@ -53,7 +53,7 @@ public static class Dg149ExamplesVerification
             Check(plan.Labels[0].Identifier == "000001", "Leading zeros retained " + e);
             // Every QR and barcode payload must expand to exactly the label identifier, with no
             // extra prefix or formatting.
-            foreach (var label in plan.Labels) foreach (var o in job.Objects.Where(o => o.Kind is ObjectKind.QR or ObjectKind.Barcode)) Check(Plans.Expand(o.Text, label) == label.Identifier, $"Exact barcode payload {e} / {label.Identifier} / {label.Copy}");
+            foreach (var label in plan.Labels) foreach (var o in job.Objects.Where(o => o.Kind is ObjectKind.QR or ObjectKind.Code128)) Check(Plans.Expand(o.Text, label) == label.Identifier, $"Exact barcode payload {e} / {label.Identifier} / {label.Copy}");
             if (e == 0)
             {
                 var p = job.Stock.Positions()[0];
@@ -72,7 +72,7 @@ public static class Dg149ExamplesVerification
             var table = DataExport.Capture(job.Records);
             foreach (var extension in new[] { "csv", "xlsx" })
             {
-                var path2 = Path.Combine(folder, "data-" + e + "." + extension); DataExport.Write(path2, table);
+                var path2 = Path.Combine(folder, "data-" + e + "." + extension); DataExport.Write(path2, table, []);
                 var imported = DataImport.Read(path2, "Data");
                 // The data export covers all rows, so the count is compared with Records and not
                 // with the printed labels.

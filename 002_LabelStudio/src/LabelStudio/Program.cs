@@ -118,6 +118,7 @@ public sealed partial class MainWindow:Window{ void DesignUp(object s,MouseButto
             if(!inches||Math.Abs(designZoom.Value-1.7)>.001)throw new Exception("Settings backup could not restore layout");}
 
         internal void InitializeDg149Examples(Menu menu)=>menu.Items.Add(Item("Examples and workflows…",()=>ShowDg149Examples(),true));
+        void AppendDg149Examples()=>throw new NotImplementedException();
 
         /// <summary>
         /// Only one gallery exists at a time. A second call activates the open one. Closing it

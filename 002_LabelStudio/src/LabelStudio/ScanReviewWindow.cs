@@ -200,7 +200,7 @@ public sealed class ScanReviewWindow : Window {
     /// The draft is written on every timer tick even when clean. The Dirty flag in the file decides
     /// whether it is restored. Failures only update the status line, so the timer keeps running.
     /// </summary>
-    void SaveDraft(){try{Directory.CreateDirectory(root);DesktopInterchange.Tabular.AtomicWrite(DraftPath,s=>System.Text.Json.JsonSerializer.Serialize(s,new{Version=1,Revision=store.Revision,Selected=selected,Title=title.Text,Notes=notes.Text,Reviewed=reviewed.IsChecked==true,Dirty=dirty},Persistence.Options));}catch(Exception e){Error(e);}}
+    internal void SaveDraft(){try{Directory.CreateDirectory(root);DesktopInterchange.Tabular.AtomicWrite(DraftPath,s=>System.Text.Json.JsonSerializer.Serialize(s,new{Version=1,Revision=store.Revision,Selected=selected,Title=title.Text,Notes=notes.Text,Reviewed=reviewed.IsChecked==true,Dirty=dirty},Persistence.Options));}catch(Exception e){Error(e);}}
     /// <summary>
     /// A draft is ignored when it is over 1048576 bytes, not version 1, saved against a different
     /// store Revision, not dirty, or its selected record is gone. Load runs first, then the draft

@@ -2,6 +2,9 @@ using System.Text.Json.Serialization;
 
 namespace LabelStudio;
 
+/// <summary>The die-cut shape of each label on a sheet.</summary>
+public enum DieShape { Rectangle, RoundedRectangle, Circle, Oval, Square }
+
 /// <summary>
 /// Sheet stock. It is a regular grid unless ExplicitPositions is non-empty, in which case those
 /// cells replace the grid.

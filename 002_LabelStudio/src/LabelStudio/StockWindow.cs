@@ -6,11 +6,11 @@ using System.Windows.Controls;
 namespace LabelStudio;
 public sealed class StockWindow:Window{
  public Stock? Result{get;private set;}
- public StockWindow(Stock? initial,bool blank){
+ public StockWindow(Stock? initial,bool inches,bool blank){
   // Values are kept in millimetres. Boxes show value/unit and Build multiplies back, so with unit
   // 25.4 a 63.5 mm label would show as 2.5.
-  initial??=Stocks.All()[0];bool inches=false;double unit=inches?25.4:1;string unitName=inches?"in":"mm";
-  var units=new ComboBox{ItemsSource=new[]{"Millimetres","Inches"},SelectedIndex=0,Width=140};
+  initial??=Persistence.Catalogue()[0];double unit=inches?25.4:1;string unitName=inches?"in":"mm";
+  var units=new ComboBox{ItemsSource=new[]{"Millimetres","Inches"},SelectedIndex=inches?1:0,IsEnabled=false,Width=140};
   var sheet=new ComboBox{Width=150};foreach(string s in new[]{"A4","A5","A3","SRA3","US Letter","Custom"})sheet.Items.Add(s);sheet.Text=initial.SheetName;
   var sw=UI.Box(initial.SheetWidth/unit);var sh=UI.Box(initial.SheetHeight/unit);
   var reference=UI.Box(blank?"":initial.PersonalReference);var brand=UI.Box(initial.Brand);var code=UI.Box(initial.Code);
@@ -32,12 +32,12 @@ public sealed class StockWindow:Window{
   individual.Checked+=(_,_)=>ApplyMode();
   individual.Unchecked+=(_,_)=>ApplyMode();
   ApplyMode();
-  var material=UI.Box(initial.Material),compatibility=UI.Box(initial.PrinterCompatibility);
-  var safe=UI.Box(initial.SafeInset/unit),bleed=UI.Box(initial.MaxBleed/unit);
+  var material=UI.Box(initial.Material);var compatibility=UI.Box(initial.PrinterCompatibility);
+  var safe=UI.Box(initial.SafeInset/unit);var bleed=UI.Box(initial.MaxBleed/unit);
   var notes=UI.Box(initial.Notes,420);
   // Starts unticked on every open, and Save refuses until it is ticked.
-  var confirmed=new CheckBox{Content="I confirm these dimensions and label shape are correct and have not been changed",IsChecked=false,Margin=new Thickness(0,8,0,0)};
-  var diagram=new ArtworkView{Zoom=.48,Art=Artwork.Page(Plans.Freeze(Templates.Sample(initial,1)),0,true,false,true),Width=470,Height=360,Background=System.Windows.Media.Brushes.White};
+  var confirmed=new CheckBox{Content=Localisation.Bind(new TextBlock{Text="I have checked these dimensions and the label shape against my sheet",TextWrapping=TextWrapping.Wrap},"I have checked these dimensions and the label shape against my sheet"),IsChecked=false,Margin=new Thickness(0,8,0,0)};
+  var diagram=new ArtworkView{Zoom=.48,Art=Artwork.Page(Plans.Freeze(Templates.Sample(initial,1)),0,true,false,true),Width=470,Height=360,Paper=System.Windows.Media.Colors.White};
   var summary=new TextBlock{TextWrapping=TextWrapping.Wrap};
 
   // Preset sizes are millimetres, which label converts for display. Custom or no selection
@@ -68,6 +68,6 @@ public sealed class StockWindow:Window{
   void Save(bool update){var s=Build(update);if(!s.ShapeConfirmed)throw new ArgumentException("Check the shape and measurements, then tick the confirmation before saving your layout.");Result=s;DialogResult=true;}
   // Preview errors show in the summary and save errors through UI.Info; either way the window
   // stays open.
-  Result=null;Content=UI.Grid(new object[]{new UI.Header("New or copied label layout",brand,code,reference),new WrapPanel{Children={UI.L("Units",units),UI.L("Printer sheet",sheet),UI.L("Sheet width",sw),UI.L("Sheet height",sh),UI.L("Shape",shape),UI.L("Width / diameter",width),UI.L("Height",height),UI.L("Corner radius",corner),UI.L("Columns",cols),UI.L("Rows",rows),UI.L("Left",left),UI.L("Top",top),UI.L("Horizontal pitch",px),UI.L("Vertical pitch",py)}},individual,UI.L("Positions",positions),UI.L("Material",material),UI.L("Printer compatibility",compatibility),UI.L("Safe inset",safe),UI.L("Maximum bleed",bleed),confirmed,new DockPanel{Children={UI.Button("Preview",(_,_)=>{try{UpdatePreview();}catch(Exception ex){summary.Text=ex.Message;}})},Margin=new Thickness(0,8,0,0)},new StackPanel{Margin=new Thickness(0,8,0,0),Children={UI.L("Preview top-left",diagram),summary,UI.Header("Notes",notes)}},new DockPanel{Children={UI.Button("Save personal copy",(_,_)=>{try{Save(true);}catch(Exception ex){UI.Info(ex.Message);}}),UI.Button("Save",(_,_)=>{try{Save(false);}catch(Exception ex){UI.Info(ex.Message);}}),UI.Button("Cancel",(_,_)=>DialogResult=false)},Margin=new Thickness(0,8,0,0)}});
+  Result=null;Content=UI.Grid(new object[]{new UI.Header("New or copied label layout"),"Your reference (required)",reference,"Manufacturer",brand,"Manufacturer / packet code",code,new WrapPanel{Children={UI.L("Units",units),UI.L("Printer sheet",sheet),UI.L("Sheet width",sw),UI.L("Sheet height",sh),UI.L("Shape",shape),UI.L("Width / diameter",width),UI.L("Height",height),UI.L("Corner radius",corner),UI.L("Columns",cols),UI.L("Rows",rows),UI.L("Left",left),UI.L("Top",top),UI.L("Horizontal pitch",px),UI.L("Vertical pitch",py)}},individual,UI.L("Positions",positions),UI.L("Material",material),UI.L("Printer compatibility",compatibility),UI.L("Safe inset",safe),UI.L("Maximum bleed",bleed),new UI.Header("Notes",notes),confirmed},new object[]{UI.Button("Preview",(_,_)=>{try{UpdatePreview();}catch(Exception ex){summary.Text=ex.Message;}}),new StackPanel{Margin=new Thickness(0,8,0,0),Children={UI.L("Preview top-left",diagram),summary}},UI.Button("Update this personal layout",(_,_)=>{try{Save(true);}catch(Exception ex){UI.Info(ex.Message);}}),UI.Button("Save as a new personal layout",(_,_)=>{try{Save(false);}catch(Exception ex){UI.Info(ex.Message);}}),UI.Button("Cancel",(_,_)=>DialogResult=false)});
  }
 }

@@ -40,8 +40,8 @@ public static class Plans
       // Positions are sorted by their centres after the feed rotation: top to bottom, then left to
       // right. Rounding Y to 4 decimals lets centres with tiny floating differences count as one
       // row and fall back to X.
-      usable = usable.OrderBy(i => Math.Round(feed.Transform(new(pp[i].X + pp[i].Width / 2, pp[i].Y + pp[i].Height / 2)).Y, 4))
-         .ThenBy(i => feed.Transform(new(pp[i].X + pp[i].Width / 2, pp[i].Y + pp[i].Height / 2)).X).ToList();
+      usable = usable.OrderBy(i => Math.Round(feed.Transform(new Point(pp[i].X + pp[i].Width / 2, pp[i].Y + pp[i].Height / 2)).Y, 4))
+         .ThenBy(i => feed.Transform(new Point(pp[i].X + pp[i].Width / 2, pp[i].Y + pp[i].Height / 2)).X).ToList();
       var plan = new JobPlan { Job = j };
       long rank = 0;
       int labelCount = 0;

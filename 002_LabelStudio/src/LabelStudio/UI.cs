@@ -7,6 +7,7 @@ public static class UI
  /// <summary>
  /// Exceptions from the action are shown in a message box instead of escaping the click handler.
  /// </summary>
+ public static Button Button(string text,RoutedEventHandler click){var b=Button(text,()=>{});b.Click+=click;return b;}
  public static Button Button(string text,Action action){var b=new Button{Content=Localisation.Bind(new TextBlock{Text=text,TextWrapping=TextWrapping.Wrap,TextAlignment=TextAlignment.Center},text)};HoverHelp.Attach(b,text);b.Click+=(_,_)=>{try{action();}catch(Exception ex){MessageBox.Show(ex.Message,"PRINT LABEL STUDIO");}};return b;}
  /// <summary>
  /// This returns the TextBox itself, even when it is added inside a speech wrapper.
@@ -24,6 +25,21 @@ public static class UI
  /// <summary>
  /// Setting DialogResult closes the dialog. Cancel or closing the window returns null.
  /// </summary>
+ /// <summary>
+ /// A numeric value is shown with the invariant culture, to at most ten decimals.
+ /// </summary>
+ public static TextBox Box(object value,double width=150,double height=double.NaN)=>new(){Text=value is double d?d.ToString("0.##########",CultureInfo.InvariantCulture):value.ToString(),Width=width,Height=height,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,8,6)};
+ public static StackPanel L(string label,FrameworkElement control){HoverHelp.Attach(control,label);return new(){Margin=new Thickness(0,0,8,4),Children={Text(label,12,true),control}};}
+ public static void Info(string message)=>MessageBox.Show(message,"PRINT LABEL STUDIO");
+ /// <summary>
+ /// Each array is one column, scrolled on its own. A string becomes a caption directly above the
+ /// item after it, so a form's captions and boxes stay siblings.
+ /// </summary>
+ public static Grid Grid(params object[][] columns){var g=new Grid{Margin=new Thickness(16)};for(int i=0;i<columns.Length;i++){g.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)});var p=new StackPanel{Margin=new Thickness(0,0,12,0)};foreach(var item in columns[i])p.Children.Add(item is string s?Text(s,12,true):(UIElement)item);var scroll=Scroll(p);System.Windows.Controls.Grid.SetColumn(scroll,i);g.Children.Add(scroll);}return g;}
+ /// <summary>
+ /// A titled group: the title in bold above its items.
+ /// </summary>
+ public sealed class Header:StackPanel{public Header(string title,params FrameworkElement[] items){Margin=new Thickness(0,4,0,8);Children.Add(Text(title,16,true));foreach(var item in items)Children.Add(item);}}
  public static string? Ask(Window owner,string title,string prompt,string initial="", bool multiline=false)
  {var w=new Window{Owner=owner,Title=title,Width=510,SizeToContent=SizeToContent.Height,WindowStartupLocation=WindowStartupLocation.CenterOwner,ResizeMode=ResizeMode.NoResize,Background=Brushes.White,FontSize=14}; var sp=new StackPanel{Margin=new Thickness(24)}; w.Content=sp; sp.Children.Add(Text(prompt)); var t=new TextBox{Text=initial,AcceptsReturn=multiline,MinHeight=multiline?130:0,TextWrapping=TextWrapping.Wrap}; sp.Children.Add(t); var bp=new WrapPanel();sp.Children.Add(bp); bp.Children.Add(Button("Apply",()=>{w.DialogResult=true;})); bp.Children.Add(Button("Cancel",()=>{w.DialogResult=false;})); w.Loaded+=(_,_)=>{t.Focus();t.SelectAll();}; return w.ShowDialog()==true?t.Text:null;}
 }
