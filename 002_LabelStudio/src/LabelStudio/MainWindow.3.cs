@@ -166,14 +166,14 @@ public sealed partial class MainWindow : Window {
   var suffix = UI.Field(numberPanel, "Suffix", Job.Suffix);
   var dup = UI.Check(numberPanel, "Allow duplicate IDs across records", Job.AllowDuplicateIds);
   // Bad input falls back to defaults. An invalid start gives 1, and an increment of 0 or invalid
-  // gives 1. Padding is clamped to 0–20, so "35" gives 20 and "-3" gives 0.
-  numberPanel.Children.Add(UI.Button("Apply identifier settings", () => { Change(() => { Job.IdField = id.SelectedIndex == 0 ? "" : id.SelectedItem?.ToString() ?? ""; Job.Prefix = prefix.Text; Job.Start = uint.TryParse(start.Text, out uint s) ? s : 1u; Job.Increment = uint.TryParse(increment.Text, out uint inc) && inc > 0 ? inc : 1u; Job.Padding = int.Clamp(int.TryParse(padding.Text, out int pad) ? pad : 0, 0, 20); Job.Suffix = suffix.Text; Job.AllowDuplicateIds = dup.IsChecked == true; }); }));
+  // gives 1. Padding is clamped to 0–18, as Freeze allows, so "35" gives 18 and "-3" gives 0.
+  numberPanel.Children.Add(UI.Button("Apply identifier settings", () => { Change(() => { Job.IdField = id.SelectedIndex == 0 ? "" : id.SelectedItem?.ToString() ?? ""; Job.Prefix = prefix.Text; Job.Start = uint.TryParse(start.Text, out uint s) ? s : 1u; Job.Increment = uint.TryParse(increment.Text, out uint inc) && inc > 0 ? inc : 1u; Job.Padding = int.Clamp(int.TryParse(padding.Text, out int pad) ? pad : 0, 0, 18); Job.Suffix = suffix.Text; Job.AllowDuplicateIds = dup.IsChecked == true; }); }));
   numberPanel.Children.Add(UI.Button("Create sequential records…", () => {
-   // A cancelled prompt returns null and does nothing. Values outside 1–100,000 throw.
-   string count = UI.Ask(this, Localisation.T("Create records"), Localisation.T("How many records?"), "50"); if (count == null) return; int n = int.TryParse(count, out int v) && v is >= 1 and <= 100000 ? v : 0; if (n == 0) throw new ArgumentException(Localisation.T("Enter 1 to 100,000 records."));
-   // Identifier settings are reset so the new empty Identifier column is numbered from 1 with no
-   // padding or affixes.
-   Change(() => { int first = Job.Records.Count + 1; for (int i = 0; i < n; i++) Job.Records.Add(new DataRecord { SourceRow = first + i, Fields = { ["Identifier"] = "" } }); Job.IdField = "Identifier"; Job.Start = 1; Job.Increment = 1; Job.Padding = 0; Job.Prefix = ""; Job.Suffix = ""; Job.AllowDuplicateIds = false; });
+   // A cancelled prompt returns null and does nothing. Values outside 1–10,000, the most records Freeze accepts, throw.
+   string count = UI.Ask(this, Localisation.T("Create records"), Localisation.T("How many records?"), "50"); if (count == null) return; int n = int.TryParse(count, out int v) && v is >= 1 and <= 10000 ? v : 0; if (n == 0) throw new ArgumentException(Localisation.T("Enter 1 to 10,000 records."));
+   // Identifier settings are reset to the sequential number, so the new records are numbered from
+   // 1 with no padding or affixes.
+   Change(() => { int first = Job.Records.Count + 1; for (int i = 0; i < n; i++) Job.Records.Add(new DataRecord { SourceRow = first + i, Fields = { ["Identifier"] = "" } }); Job.IdField = ""; Job.Start = 1; Job.Increment = 1; Job.Padding = 0; Job.Prefix = ""; Job.Suffix = ""; Job.AllowDuplicateIds = false; });
   }));
   numberPanel.Children.Add(UI.Text("Previewing and reopening never advance the start number. Frozen plans in History preserve every issued allocation. Use explicit reprints to keep those identifiers.", 12, false));
   refreshing = old;
