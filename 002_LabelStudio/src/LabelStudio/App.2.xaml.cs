@@ -138,6 +138,8 @@ public sealed partial class MainWindow : Window
         // anything is changed.
         bool readOnly = name is "studio_scans_state" or "studio_scans_analyse" or "studio_scans_decode";
         Dispatcher.Invoke(PersistDetachedApiState);
+        // Editing tools must send the history's current revision, as the label and code tools do.
+        if (!readOnly && (!args.TryGetProperty("revision", out var sent) || sent.GetString() != Scans.Revision)) throw new ArgumentException("The scan history changed. Read studio_scans_state and send its revision.");
         switch (name)
         {
             case "studio_scans_state": return StudioApi.Text(ScanState());
@@ -151,7 +153,7 @@ public sealed partial class MainWindow : Window
                     // The caller must echo the index and source hash from a previous decode. If
                     // the image was replaced between the decode and the add, the hashes differ and
                     // nothing is added. Hex case is ignored.
-                    var index = args.GetProperty("index").GetInt32(); if (index < 0 || index >= decoded.Length || !decoded[index].SourceSha256.Equals(args.GetProperty("expectedSha256").GetString(), StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Image changed or selection invalid. Decode and review the new snapshot first.");
+                    var index = args.GetProperty("index").GetInt32(); if (index < 0 || index >= decoded.Length || !decoded[index].SourceSha256.Equals(args.GetProperty("sourceSha256").GetString(), StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Image changed or selection invalid. Decode and review the new snapshot first.");
                     // The path is recorded once, ignoring case. Export later uses this list to
                     // refuse overwriting an imported original.
                     var next = ScanReviewData.Add(Scans.Document, [decoded[index]]); if (!next.ImportedSources.Contains(path, StringComparer.OrdinalIgnoreCase)) next = next with { ImportedSources = next.ImportedSources.Append(path).ToList() }; Scans.Change(next, Scans.Revision, true); return StudioApi.Text(ScanState());
@@ -163,7 +165,7 @@ public sealed partial class MainWindow : Window
                 { var review = JsonSerializer.Deserialize<ScanReviewRecord>(args.GetProperty("record"), StudioApi.Json) ?? throw new ArgumentException("Missing review record."); if (!Scans.Document.Records.Any(r => r.Id == review.Id)) throw new ArgumentException("Choose an existing review event."); Scans.Change(ScanReviewData.Upsert(Scans.Document, review), Scans.Revision, true); return StudioApi.Text(ScanState()); }
             case "studio_scans_delete": Scans.Change(ScanReviewData.Delete(Scans.Document, args.GetProperty("id").GetString()!), Scans.Revision, true); return StudioApi.Text(ScanState());
             case "studio_scans_undo": Scans.Undo(args.GetProperty("redo").GetBoolean()); return StudioApi.Text(ScanState());
-            case "studio_scans_example": Scans.Change(ScanReviewData.Example(args.GetProperty("index").GetInt32()), Scans.Revision, true); return StudioApi.Text(ScanState());
+            case "studio_scans_example": Scans.Change(ScanReviewData.Example(args.GetProperty("example").GetInt32()), Scans.Revision, true); return StudioApi.Text(ScanState());
             case "studio_scans_open":
                 { var path = ApiPath(args, ".scanreview", false); var checkedDocument = await Task.Run(() => { var document = ApiReadLimitedFile(path, ScanReviewData.MaximumHistoryBytes, true, false); var loaded = JsonSerializer.Deserialize<ScanReviewDocument>(document, StudioApi.Json) ?? throw new ArgumentException("Missing history document."); return ScanReviewData.Empty() with { Records = loaded.Records, ImportedSources = loaded.ImportedSources }; }, token); Dispatcher.Invoke(PersistDetachedApiState); Scans.Change(checkedDocument, Scans.Revision, true); return StudioApi.Text(ScanState()); }
             // Saving never overwrites; an existing file or folder at the path is an error.

@@ -53,17 +53,17 @@ public sealed partial class MainWindow : Window
             Reject(Call("studio_set_output",changed)); // a second request from the old revision is stale
             // The job returned by the server is sent back unchanged to test a complete round trip.
             revision=state.GetProperty("revision").GetString()!; state=Data(Call("studio_replace_job",new{job=state.GetProperty("job"),revision}));
-            revision=state.GetProperty("revision").GetString()!; Data(Call("studio_save_job",new{relativePath="automation.labeljob",revision}));
+            revision=state.GetProperty("revision").GetString()!; Data(Call("studio_save_job",new{path="automation.labeljob",revision}));
             if(!File.Exists(file))throw new Exception("MCP did not save job");
             // A relative path leaving the API folder must be refused.
-            Reject(Call("studio_save_job",new{relativePath="../escape.labeljob",revision}));
+            Reject(Call("studio_save_job",new{path="../escape.labeljob",revision}));
             // The file now exists, so a second save to the same path must be refused.
-            Reject(Call("studio_save_job",new{relativePath="automation.labeljob",revision}));
+            Reject(Call("studio_save_job",new{path="automation.labeljob",revision}));
             Data(Call("studio_check",new{}));
-            var image=Call("studio_preview",new{index=0,zoom=72}); if(image.GetProperty("content")[0].GetProperty("type").GetString()!="image")throw new Exception("MCP image preview missing");
+            var image=Call("studio_preview",new{page=0,dpi=72}); if(image.GetProperty("content")[0].GetProperty("type").GetString()!="image")throw new Exception("MCP image preview missing");
             // Export must be refused without production licensing, and the file check below
             // confirms nothing was written.
-            Reject(Call("studio_export_pdf",new{relativePath="unlicensed.pdf",revision}));
+            Reject(Call("studio_export_pdf",new{path="unlicensed.pdf",revision}));
             if(File.Exists(Path.Combine(apiFolder,"unlicensed.pdf")))throw new Exception("API bypassed registration");
             tabs.SelectedIndex=1; RefreshAll(); SaveUi(Path.Combine(path,"ui-bleed-artbox-colour.png")); Show();
             ApiGuide();

@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window
         // next Rpc.
         await process.StandardInput.WriteLineAsync("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}");
         var tools = await Rpc("tools/list", new { });
-        Check(tools.GetProperty("result").GetProperty("tools").GetArrayLength() == 38, "all38 label catalogue scanner tools");
+        Check(tools.GetProperty("tools").GetArrayLength() == 38, "all38 label catalogue scanner tools");
         var legacyFingerprint = Persistence.Fingerprint(Job);
         var state = await Tool("studio_scans_state", new { });
         var rev = state.GetProperty("revision").GetString()!;
@@ -185,7 +185,7 @@ public sealed partial class MainWindow : Window
         await Tool("studio_scans_save", new { path = "saved.scanreview", revision = rev });
         await Tool("studio_scans_save", new { path = "saved.scanreview", revision = rev }, true);
         await Tool("studio_scans_save", new { path = "../outside.scanreview", revision = rev }, true);
-        await Tool("studio_scans_export", new { path = "blocked.xlsx", overwrite = true, revision = rev }, true);
+        await Tool("studio_scans_export", new { path = "blocked.xlsx", report = true, revision = rev }, true);
         // The export must be refused and leave no file behind.
         Check(!File.Exists(Path.Combine(apiFolder, "blocked.xlsx")) && !LicensingClient.OfflineBypassAvailable, "real export entitlement gate");
         state = await Tool("studio_scans_delete", new { id = record.Id, revision = rev });
@@ -347,5 +347,5 @@ public sealed partial class MainWindow : Window
         return path;
     }
 
-    private object ApiState() => new { version = "0.5.1", fingerprint = Persistence.Fingerprint(Job), job = Job, folder = apiFolder };
+    private object ApiState() => new { version = "0.5.1", revision = Persistence.Fingerprint(Job), job = Job, folder = apiFolder };
 }

@@ -24,10 +24,10 @@ public sealed partial class MainWindow
       return await ScanApiCall(name, args, cancellation);
     if (name.StartsWith("studio_codes_", StringComparison.Ordinal))
       return await CodeApiCall(name, args, cancellation);
-    // Every tool outside this read-only list must send expectedRevision equal to the current job
+    // Every tool outside this read-only list must send revision equal to the current job
     // fingerprint. A missing, null or stale value rejects the call before anything changes.
     if (name is not "studio_get_state" and not "studio_job_schema" and not "studio_search_stock" and not "studio_check" and not "studio_preview"
-        && (!args.TryGetProperty("expectedRevision", out var rev) || rev.GetString() != Persistence.Fingerprint(Job)))
+        && (!args.TryGetProperty("revision", out var rev) || rev.GetString() != Persistence.Fingerprint(Job)))
       throw new ArgumentException("The job changed. Read studio_get_state and review it before retrying.");
     switch (name)
     {
@@ -59,8 +59,9 @@ public sealed partial class MainWindow
           var area = textArea.ValueKind == JsonValueKind.Null ? null : JsonSerializer.Deserialize<TextArtBox>(textArea, StudioApi.Json);
           // Enum.TryParse also accepts numeric strings that name no member, so IsDefined rejects
           // those values.
-          if (!Enum.TryParse<InkMode>(args.GetProperty("colour").GetString(), out var mode) || !Enum.IsDefined(mode)) throw new ArgumentException("Invalid colour mode.");
-          Change(() => { Job.TextArea = area; Job.Ink = mode; });
+          if (!Enum.TryParse<InkMode>(args.GetProperty("ink").GetString(), out var mode) || !Enum.IsDefined(mode)) throw new ArgumentException("Invalid colour mode.");
+          double bleed = args.TryGetProperty("bleed", out var b) ? b.GetDouble() : Job.Bleed;
+          Change(() => { LayoutSettings.Apply(Job, bleed, area); Job.Ink = mode; });
           break;
         }
       case "studio_fit":
@@ -114,7 +115,7 @@ public sealed partial class MainWindow
         {
           var path = ApiPath(args, ".labeljob", true);
           Persistence.Save(path, Job);
-          // The new fingerprint is returned so the agent can send it as expectedRevision on its
+          // The new fingerprint is returned so the agent can send it as revision on its
           // next edit.
           return StudioApi.Text(new { path, revision = Persistence.Fingerprint(Job) });
         }
