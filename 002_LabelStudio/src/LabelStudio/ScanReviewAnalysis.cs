@@ -16,14 +16,15 @@ public sealed record ScanReviewRecord(
 
 /// <summary>
 /// Equality compares Records and ImportedSources by reference, so documents with identical contents
-/// are unequal.
+/// are unequal. ScanReviewData hands out Records as a read-only list, so a captured record cannot
+/// be replaced in place.
 /// </summary>
 public sealed record ScanReviewDocument(
     int Version,
     string Product,
     string Identity,
     string Title,
-    List<ScanReviewRecord> Records,
+    IList<ScanReviewRecord> Records,
     List<string> ImportedSources);
 
 /// <summary>
