@@ -40,6 +40,7 @@ public partial class App : Application
         }
         // The export target comes from the second argument, as the verify modes below also
         // require.
+        if (e.Args.Length == 1 && e.Args[0] is "--brand-assets" or "--verify-business" or "--verify-scans" or "--verify-codes") { MessageBox.Show(e.Args[0] + " needs a folder: " + e.Args[0] + " DIR", "PRINT LABEL STUDIO"); Shutdown(2); return; }
         if (e.Args.FirstOrDefault() == "--brand-assets") { Brand.Export(e.Args[1]); Shutdown(); return; }
 
         // Checks run against a throwaway profile under the given folder and start only once the

@@ -126,16 +126,17 @@ internal void VerifyDg149Feedback(string path,List<string> checks)
   {
    automation.Stop();try
    {
-    var window=OwnedWindows.OfType<Window>().Single(w=>w.Title==Localisation.T("If it only did…"));
+    var window=OwnedWindows.OfType<Window>().Single(w=>w.Title.StartsWith(Localisation.T("If it only did…")));
     var box=Descendants(window).OfType<TextBox>().First();box.Text="soft dialogue draft";
-    var buttons=Descendants(window).OfType<Button>().Where(b=>b.Content as string==Localisation.T("Save feedback")).ToArray();
-    // The index is clamped, so a dialog with a single "Save feedback" button is used for both the
-    // normal and the failing run.
+    var buttons=Descendants(window).OfType<Button>().Where(b=>b.Content as string==Localisation.T("Record for next build")).ToArray();
+    // The index is clamped, so a dialog with a single "Record for next build" button is used for
+    // both the normal and the failing run.
     var button=buttons[Math.Min(fail?1:0,buttons.Length-1)];
     RoutedEventArgs routed=new RoutedEventArgs(Button.ClickEvent);
     button.RaiseEvent(routed);
-    // Saving may already have closed the dialog. Close it only if it is still open.
-    if(OwnedWindows.OfType<Window>().Any(w=>w.Title==Localisation.T("If it only did…")))window.Close();
+    // Saving may already have closed the dialog. Close it only if it is still open; a draft kept
+    // after a failed save is cleared first, so closing asks nothing.
+    if(OwnedWindows.OfType<Window>().Any(w=>w.Title.StartsWith(Localisation.T("If it only did…")))){box.Clear();window.Close();}
    }catch(Exception error){failure=error;}
   };
   automation.Start();

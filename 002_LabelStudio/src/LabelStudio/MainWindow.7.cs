@@ -57,10 +57,11 @@ public sealed partial class MainWindow : Window {
     automationMenu=automation;
     automation.Items.Add(Item("Enable / disable AI access…",AutomationDialog,true));
     automation.Items.Add(Item("API programmer's guide",ApiGuide,true));
+    menu.Items.Add(automation);
     var help=new MenuItem{Header=Localisation.Caption("Help")};
     menu.Items.Add(help);
     var hover=new MenuItem{Header=Localisation.Caption("Hover help"),IsCheckable=true,IsChecked=HoverHelp.Enabled};
-    hover.Click+=(_,_)=>HoverHelp.Set(hover.IsChecked);help.SubmenuOpened+=(_,_)=>hover.IsChecked=HoverHelp.Enabled;
+    hover.Click+=(_,_)=>{HoverHelp.Set(hover.IsChecked);PreferencesChanged();};help.SubmenuOpened+=(_,_)=>hover.IsChecked=HoverHelp.Enabled;
     help.Items.Add(hover);help.Items.Add(Item("Operator manual (F1)",Guide,true));
     help.Items.Add(Item("Detailed English reference",()=>new OperatorManualWindow("OPERATING-GUIDE.md","Detailed English reference"){Owner=this}.Show(),true));
     help.Items.Add(Item("Test for updates",async()=>{try{var result=await LicensingClient.CheckUpdates();MessageBox.Show(this,result,"PRINT LABEL STUDIO");}catch(Exception ex){MessageBox.Show(this,"Update check failed: "+ex.Message,"PRINT LABEL STUDIO");}},true));
@@ -82,8 +83,9 @@ public sealed partial class MainWindow : Window {
     PreviewKeyDown+=(_,e)=>{if(e.Key==Key.F1){Guide();e.Handled=true;} else if(Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.S){Save(false);e.Handled=true;} else if(Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.Z&&Keyboard.FocusedElement is not TextBox){Undo(false);e.Handled=true;} else if(Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.Y&&Keyboard.FocusedElement is not TextBox){Undo(true);e.Handled=true;}};
     autosave.Tick+=(_,_)=>{try{SaveRecovery();}catch(Exception ex){status.Text="Autosave could not be written: "+ex.Message;}};autosave.Start();
     // A failed final recovery write is ignored so the window can still close. The API and the
-    // stock database are shut down after it.
-    Closing+=(_,_)=>{autosave.Stop();try{SaveRecovery();}catch{}StopApi();stockDb.Dispose();};
+    // stock database are shut down after it, once the close is final: a later Closing handler
+    // (code catalogue, scanner) may still cancel it.
+    Closed+=(_,_)=>{autosave.Stop();try{SaveRecovery();}catch{}StopApi();stockDb.Dispose();};
     InitializeBusiness(menu);
     InitializeWorkspace(menu);
     InitializeDg149Examples(menu);

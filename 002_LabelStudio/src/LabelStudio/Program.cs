@@ -61,10 +61,10 @@ public sealed partial class MainWindow:Window{ void DesignUp(object s,MouseButto
             // SelectionChanged is a routed event that bubbles from lists and combo boxes inside
             // the tabs. Only changes raised by tabs itself count as a tab switch.
             SizeChanged+=(_,_)=>PreferencesChanged();tabs.SelectionChanged+=(_,e)=>{if(ReferenceEquals(e.Source,tabs))PreferencesChanged();};designZoom.ValueChanged+=(_,_)=>PreferencesChanged();snap.Click+=(_,_)=>PreferencesChanged();
-            Localisation.LanguageChanged+=AppendDg149Examples;
+            Localisation.LanguageChanged+=AppendDg149Examples;Localisation.LanguageChanged+=LanguageChanged;
             // The timer is stopped so a pending tick cannot save after closing, and the language
             // handler is removed because this window no longer needs it.
-            Closing+=(_,_)=>{preferenceTimer.Stop();Localisation.LanguageChanged-=AppendDg149Examples;if(preferences.AutoSave)try{SavePreferences();}catch(Exception ex){MessageBox.Show(this,"Settings could not be saved: "+ex.Message,"PRINT LABEL STUDIO");}};
+            Closing+=(_,_)=>{preferenceTimer.Stop();Localisation.LanguageChanged-=AppendDg149Examples;Localisation.LanguageChanged-=LanguageChanged;if(preferences.AutoSave)try{SavePreferences();}catch(Exception ex){MessageBox.Show(this,"Settings could not be saved: "+ex.Message,"PRINT LABEL STUDIO");}};
             // When no settings file exists, the current language and hover state become the
             // initial preferences.
             try{if(File.Exists(PreferencesPath)){preferences=Persistence.Read<DesktopPreferences>(PreferencesPath);preferences.Validate();}else{preferences=new DesktopPreferences{Language=Localisation.Language,Hover=HoverHelp.Enabled};}
@@ -118,7 +118,6 @@ public sealed partial class MainWindow:Window{ void DesignUp(object s,MouseButto
             if(!inches||Math.Abs(designZoom.Value-1.7)>.001)throw new Exception("Settings backup could not restore layout");}
 
         internal void InitializeDg149Examples(Menu menu)=>menu.Items.Add(Item("Examples and workflows…",()=>ShowDg149Examples(),true));
-        void AppendDg149Examples()=>throw new NotImplementedException();
 
         /// <summary>
         /// Only one gallery exists at a time. A second call activates the open one. Closing it

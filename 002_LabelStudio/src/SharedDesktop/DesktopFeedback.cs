@@ -26,8 +26,12 @@ public static class DesktopFeedback
     {
         if(string.IsNullOrWhiteSpace(text)) throw new InvalidDataException("Describe what you wish the program could do.");
         if(text.Length>20000) throw new InvalidDataException("Keep each suggestion below 20,000 characters.");
+        // A test's interception can make the write fail before anything is written, or mark the
+        // record as a test record that is not for next-build review.
+        var interception=LabelStudio.FeedbackSubmitInterception.SuppressForTests;
+        if(interception is { FailBeforeWrite: true }) throw new IOException("Feedback write failed before writing (test interception).");
         Directory.CreateDirectory(folder);
-        var record=new FeedbackRecord(Guid.NewGuid().ToString("N"),product,version,context,text,DateTimeOffset.UtcNow,"Captured for next-build review");
+        var record=new FeedbackRecord(Guid.NewGuid().ToString("N"),product,version,context,text,DateTimeOffset.UtcNow,interception is { IgnoreBuild: true }?"Test record, not for next-build review":"Captured for next-build review");
         var path=Path.Combine(folder,record.Id+".json");
         DesktopSettings.AtomicSave(path,record);
         return path;
