@@ -157,7 +157,7 @@ public static class Artwork
     /// </summary>
     static readonly HashSet<string> FontsAvailable = Fonts.SystemFontFamilies.Select(f => f.Source).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-    public static LabelArt Label(LabelJob j, Allocation allocation, LabelPosition pos)
+    public static LabelArt Label(LabelJob j, Allocation allocation, LabelPosition pos, int pageCount = 1)
     {
         // A negative inset grows the outline, so the clip extends outward by the bleed.
         var art = new LabelArt { Position = allocation.Position, Clip = Outline(j.Stock, pos.Width, pos.Height, -j.Bleed) };
@@ -278,7 +278,8 @@ public static class Artwork
                 if (area.GetArea(.001, ToleranceType.Absolute) >= .0001 && (objects.IndexOf(other.Definition) >= objects.IndexOf(code.Definition) || !Contains(code.Code, area)))
                     art.Issues.Add(new Issue($"Row {allocation.SourceRow}: '{other.Definition.Name}' overlaps the protected area of '{code.Definition.Name}'. Move it behind the code or outside its quiet zone.", true));
             }
-        if (j.Imprint.Enabled)
+        // The placement chooses the pages: first, last or every page of the plan.
+        if (j.Imprint.OnPage(allocation.Page, pageCount))
         {
             try
             {
@@ -310,7 +311,7 @@ public static class Artwork
         foreach (var allocation in plan.Labels.Where(l => l.Page == index))
         {
             var pos = positions[allocation.Position];
-            var label = Label(j, allocation, pos);
+            var label = Label(j, allocation, pos, plan.PageCount);
             var m = Plans.Place(j, pos, applyCalibration);
             label.Transform = m;
             page.Labels.Add(label);

@@ -86,4 +86,5 @@ public sealed partial class MainWindow
     XpsDocumentWriter? activeWriter;
     PrintQueue? targetPrinter;
     string targetTray = "", targetMedia = "";
+    CalibrationControls? calibrationControls;
 }

@@ -21,7 +21,7 @@ public static class Plans
       var j = Persistence.Clone(source);
       j.Stock.Validate();
       j.Calibration.Validate();
-      j.Imprint.Validate();
+      j.Imprint.Validate(j.ImprintExtra);
       LayoutSettings.Validate(j);
       if (j.Schema != 1 || !Enum.IsDefined(j.Ink) || j.FeedRotation is not (0 or 90 or 180 or 270)
          || j.Bleed < 0 || j.Bleed > j.Stock.MaxBleed || j.Start < 0 || j.Increment < 1 || j.Padding is < 0 or > 18)
