@@ -100,7 +100,7 @@ public sealed class CodeCatalogueSession
     {
         CodeCatalogue.Validate(value);
         Replace(value);
-        PathName=path;
+        PathName=path.Length>0?Path.GetFullPath(path):"";
         SavedRevision=revision;
         Dirty=true;
         Changed?.Invoke();
