@@ -197,7 +197,7 @@ internal void VerifyLanguages(string path)
    // see the previous language.
    DispatcherFrame frame=new DispatcherFrame();Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,new Action(()=>frame.Continue=false));Dispatcher.PushFrame(frame);
    UpdateLayout();if(((TextBlock)((TabItem)tabs.Items[0]).Header).Text!=Localisation.T("1  Stock"))throw new Exception("Navigation did not update");
-   if(!outputColour.Items.OfType<TextBlock>().Any(t=>t.Text==Localisation.T(LayoutSettings.ColourNames[(int)Job.Ink])))throw new Exception("Selected colour caption did not translate: "+code);
+   if(!outputColour.Items.OfType<string>().Any(t=>t==LayoutSettings.ColourNames[(int)Job.Ink]&&(code=="en"||Localisation.T(t)!=t)))throw new Exception("Selected colour caption did not translate: "+code);
    // The artwork canvas must stay left-to-right, even for right-to-left languages such as "ar".
    if(designView.FlowDirection!=FlowDirection.LeftToRight)throw new Exception("Language reversed artwork canvas");
    if(JsonSerializer.Serialize(Job,Persistence.Options)!=json)throw new Exception("Language modified label data");

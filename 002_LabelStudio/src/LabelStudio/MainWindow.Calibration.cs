@@ -150,8 +150,8 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Drives the wizard's own boxes and buttons: a scaled ruler is held, then known errors give
-    /// the expected correction on the job, which Undo removes again.
+    /// Drives the wizard's own boxes and buttons on a sample LP21/63 job: a scaled ruler is held,
+    /// then known errors give the expected correction, which Undo removes again.
     /// </summary>
     internal void VerifyMeasuredWizard(string path, List<string> checks)
     {
@@ -176,6 +176,8 @@ public sealed partial class MainWindow
             Check(!Job.Calibration.Applied, "Wizard correction is undoable");
         }
         finally { if (wizard.IsVisible) wizard.Close(); }
+        // The job from before the check comes back too.
+        Undo(false);
     }
 
     /// <summary>
