@@ -23,6 +23,16 @@ public class ProgramDataTests
     }
 
     [Fact]
+    public void TranslationTableIsEmbeddedWithAColumnPerLanguage()
+    {
+        using var stream = typeof(LicensingClient).Assembly.GetManifestResourceStream("PrintLabelStudio.Languages")!;
+        var rows = new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split('\t')).ToList();
+        Assert.All(rows, r => Assert.Equal(10, r.Length));
+        Assert.Equal(rows.Count, rows.Select(r => r[0]).Distinct().Count());
+        Assert.All(rows.Single(r => r[0] == "Save").Skip(1), t => Assert.NotEqual("Save", t));
+    }
+
+    [Fact]
     public async Task LicensingCallsAreRefusedByTheStandIn()
     {
         using var stop = new CancellationTokenSource();
