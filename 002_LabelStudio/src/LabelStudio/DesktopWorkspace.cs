@@ -12,7 +12,7 @@ public sealed class DesktopWorkspace
     public bool Inches { get; set; }
     public bool Snap { get; set; } = true;
     public ScanReviewLayout Scanner { get; set; } = new();
-    public ScanReviewLayout CodeCatalogue { get; set; } = new() { Width = 1240, Height = 880 };
+    public ScanReviewLayout CodeCatalogue { get; set; } = new();
 
     /// <summary>Zoom follows the design view's slider range and Tab the five main tabs.</summary>
     public void Validate()
