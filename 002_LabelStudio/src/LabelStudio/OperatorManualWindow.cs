@@ -24,9 +24,9 @@ public sealed class OperatorManualWindow:Window{
     }
     private void LoadTopics(){
         // The small-business guide uses only the six listed languages and falls back to English. A
-        // missing localised file also falls back to English. If no file exists, a single
+        // missing localised file also falls back to the same document in English. If no file exists, a single
         // placeholder topic is shown.
-        topics.Clear();var directory=Path.Combine(AppContext.BaseDirectory,"Guide");var path=requestedFile=="SMALL-BUSINESS-GUIDE.md"?Path.Combine(directory,"SMALL-BUSINESS-GUIDE-"+(new[]{"en","es","fr","de","pt","it"}.Contains(Localisation.Language)?Localisation.Language:"en")+".md"):localised?HelpDocuments.OperatorPath(Localisation.Language):Path.Combine(directory,requestedFile);if(!File.Exists(path)&&localised)path=HelpDocuments.OperatorPath("en");var markdown=File.Exists(path)?File.ReadAllText(path):"## Manual unavailable\nKeep the complete Guide folder beside the program.";var title="PRINT LABEL STUDIO";List<string>lines=[];
+        topics.Clear();var directory=Path.Combine(AppContext.BaseDirectory,"Guide");var path=requestedFile=="SMALL-BUSINESS-GUIDE.md"?Path.Combine(directory,"SMALL-BUSINESS-GUIDE-"+(new[]{"en","es","fr","de","pt","it"}.Contains(Localisation.Language)?Localisation.Language:"en")+".md"):localised?HelpDocuments.OperatorPath(Localisation.Language):Path.Combine(directory,requestedFile);if(!File.Exists(path)&&localised)path=requestedFile=="SMALL-BUSINESS-GUIDE.md"?Path.Combine(directory,"SMALL-BUSINESS-GUIDE-en.md"):HelpDocuments.OperatorPath("en");var markdown=File.Exists(path)?File.ReadAllText(path):"## Manual unavailable\nKeep the complete Guide folder beside the program.";var title="PRINT LABEL STUDIO";List<string>lines=[];
         // Text is grouped under each "## " heading. Lines before the first heading form a section
         // named "PRINT LABEL STUDIO", kept only if one of them is not blank.
         foreach(var original in markdown.Replace("\r","").Split('\n')){if(original.StartsWith("## ")){if(lines.Any(l=>!string.IsNullOrWhiteSpace(l)))topics.Add(new(title,string.Join("\n",lines)));title=original[3..];lines.Clear();}else{lines.Add(original);}}
