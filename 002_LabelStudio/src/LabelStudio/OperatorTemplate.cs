@@ -79,8 +79,8 @@ public sealed class OperatorTemplate
 
     public static OperatorTemplate Example(bool workshop)
     {
-        // Single throws unless the catalogue holds exactly one stock with this code.
-        Stock stock = Persistence.Catalogue().Single(s => s.Code == "LP21/63");
+        // The manufacturer layout: a personal copy keeps the code but is not the example's stock.
+        Stock stock = Persistence.Catalogue().Single(s => s.Code == "LP21/63" && !s.IsPersonal);
         LabelJob job = new() { Title = workshop ? "Workshop asset labels" : "Shop price labels", Stock = stock, IdField = "Code",
             Objects = new() { new DesignObject { Name = "Product", X = 4, Y = 4, Width = 31, Height = 12, FontSize = 14, AutoFitText = true, MinimumFontSize = 8, Bold = true, Text = "{Product}" },
             new DesignObject { Name = "Detail", X = 4, Y = 18, Width = 31, Height = 8, FontSize = 10, AutoFitText = true, MinimumFontSize = 7, Text = workshop ? "{Location}" : "{Price}" },
