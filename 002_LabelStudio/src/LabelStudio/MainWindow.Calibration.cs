@@ -29,7 +29,8 @@ public sealed partial class MainWindow
         form.Children.Add(UI.Text("Printer", 12, true));
         c.printers = new ComboBox { ItemsSource = queues.Select(q => q.FullName).ToList(), IsEditable = true };
         HoverHelp.Attach(c.printers, "Printer");
-        c.printers.SelectionChanged += c.PrinterChanged;
+        // The editable box updates its Text only after SelectionChanged, so the handler runs once it has.
+        c.printers.SelectionChanged += (s, e) => Dispatcher.InvokeAsync(() => c.PrinterChanged(s, e));
         form.Children.Add(c.printers);
         c.name = UI.Field(form, "Profile name", "");
         c.tray = UI.Field(form, "Tray", "");
