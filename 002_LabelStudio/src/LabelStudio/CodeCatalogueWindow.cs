@@ -88,7 +88,7 @@ public sealed class CodeCatalogueWindow : Window
     }
 
     void OnChanged() { if (!loading) RefreshList(); }
-    bool Confirm(string text) => testing || MessageBox.Show(this, Localisation.T(text), Localisation.T("Barcode / QR catalogue"), MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+    bool Confirm(string text) => testing || SharedDesktop.ReviewInteraction.Show(this, Localisation.T(text), Localisation.T("Barcode / QR catalogue"), MessageBoxButton.YesNo) == MessageBoxResult.Yes;
     void Error(Exception e) => status.Text = Localisation.T("Operation held; existing data is unchanged. ") + e.Message;
     string? Pick(FileDialog dialog) => dialog.ShowDialog(this) == true ? dialog.FileName : null;
     string[] Selected() => grid.SelectedItems.OfType<Row>().Select(r => r.Id).ToArray();
@@ -136,7 +136,7 @@ public sealed class CodeCatalogueWindow : Window
     bool LeaveDraft()
     {
         if (!dirty) return true;
-        var answer = testing ? MessageBoxResult.No : MessageBox.Show(this, Localisation.T("Apply the record draft first? Yes applies; No discards; Cancel keeps the draft."), Localisation.T("Record draft"), MessageBoxButton.YesNoCancel);
+        var answer = testing ? MessageBoxResult.No : SharedDesktop.ReviewInteraction.Show(this, Localisation.T("Apply the record draft first? Yes applies; No discards; Cancel keeps the draft."), Localisation.T("Record draft"), MessageBoxButton.YesNoCancel);
         if (answer == MessageBoxResult.Cancel) return false;
         if (answer == MessageBoxResult.Yes) { try { ApplyDraft(); } catch (Exception e) { Error(e); return false; } }
         dirty = false; return true;
@@ -194,7 +194,7 @@ public sealed class CodeCatalogueWindow : Window
         if (busy) { status.Text = Localisation.T("Wait for the catalogue operation to finish, then close again."); return false; }
         if (!LeaveDraft()) return false;
         if (!session.Dirty) { if (File.Exists(RecoveryPath)) File.Delete(RecoveryPath); return true; }
-        var answer = testing ? MessageBoxResult.Yes : MessageBox.Show(this, Localisation.T("Keep the unsaved catalogue changes for next time? Yes keeps a recovery copy; No discards them; Cancel keeps the window open."), Localisation.T("Barcode / QR catalogue"), MessageBoxButton.YesNoCancel);
+        var answer = testing ? MessageBoxResult.Yes : SharedDesktop.ReviewInteraction.Show(this, Localisation.T("Keep the unsaved catalogue changes for next time? Yes keeps a recovery copy; No discards them; Cancel keeps the window open."), Localisation.T("Barcode / QR catalogue"), MessageBoxButton.YesNoCancel);
         if (answer == MessageBoxResult.Cancel) return false;
         if (answer == MessageBoxResult.Yes) { Directory.CreateDirectory(folder); Tabular.AtomicWrite(RecoveryPath, s => JsonSerializer.Serialize(s, new { session.Document, session.PathName, session.SavedRevision }, Persistence.Options)); }
         else if (File.Exists(RecoveryPath)) File.Delete(RecoveryPath);

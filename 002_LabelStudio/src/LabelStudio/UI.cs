@@ -4,10 +4,10 @@ using System.Windows; using System.Windows.Controls; using System.Windows.Media;
 public static class UI
 {
  public static TextBlock Text(string text,double size=14,bool bold=false)=>Localisation.Bind(new TextBlock{Text=text,FontSize=size,FontWeight=bold?FontWeights.SemiBold:FontWeights.Normal,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,8)},text);
+ public static Button Button(string text,RoutedEventHandler click){var b=Button(text,()=>{});b.Click+=click;return b;}
  /// <summary>
  /// Exceptions from the action are shown in a message box instead of escaping the click handler.
  /// </summary>
- public static Button Button(string text,RoutedEventHandler click){var b=Button(text,()=>{});b.Click+=click;return b;}
  public static Button Button(string text,Action action){var b=new Button{Content=Localisation.Bind(new TextBlock{Text=text,TextWrapping=TextWrapping.Wrap,TextAlignment=TextAlignment.Center},text)};HoverHelp.Attach(b,text);b.Click+=(_,_)=>{try{action();}catch(Exception ex){MessageBox.Show(ex.Message,"PRINT LABEL STUDIO");}};return b;}
  /// <summary>
  /// This returns the TextBox itself, even when it is added inside a speech wrapper.
@@ -23,9 +23,6 @@ public static class UI
  /// </summary>
  public static double Number(string value,string label){if(!double.TryParse(value,NumberStyles.Float,CultureInfo.InvariantCulture,out double result)||!double.IsFinite(result))throw new ArgumentException($"{label}: enter a number using a decimal point.");return result;}
  /// <summary>
- /// Setting DialogResult closes the dialog. Cancel or closing the window returns null.
- /// </summary>
- /// <summary>
  /// A numeric value is shown with the invariant culture, to at most ten decimals.
  /// </summary>
  public static TextBox Box(object value,double width=150,double height=double.NaN)=>new(){Text=value is double d?d.ToString("0.##########",CultureInfo.InvariantCulture):value.ToString(),Width=width,Height=height,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,8,6)};
@@ -40,6 +37,9 @@ public static class UI
  /// A titled group: the title in bold above its items.
  /// </summary>
  public sealed class Header:StackPanel{public Header(string title,params FrameworkElement[] items){Margin=new Thickness(0,4,0,8);Children.Add(Text(title,16,true));foreach(var item in items)Children.Add(item);}}
+ /// <summary>
+ /// Setting DialogResult closes the dialog. Cancel or closing the window returns null.
+ /// </summary>
  public static string? Ask(Window owner,string title,string prompt,string initial="", bool multiline=false)
  {var w=new Window{Owner=owner,Title=title,Width=510,SizeToContent=SizeToContent.Height,WindowStartupLocation=WindowStartupLocation.CenterOwner,ResizeMode=ResizeMode.NoResize,Background=Brushes.White,FontSize=14}; var sp=new StackPanel{Margin=new Thickness(24)}; w.Content=sp; sp.Children.Add(Text(prompt)); var t=new TextBox{Text=initial,AcceptsReturn=multiline,MinHeight=multiline?130:0,TextWrapping=TextWrapping.Wrap}; sp.Children.Add(t); var bp=new WrapPanel();sp.Children.Add(bp); bp.Children.Add(Button("Apply",()=>{w.DialogResult=true;})); bp.Children.Add(Button("Cancel",()=>{w.DialogResult=false;})); w.Loaded+=(_,_)=>{t.Focus();t.SelectAll();}; return w.ShowDialog()==true?t.Text:null;}
 }
