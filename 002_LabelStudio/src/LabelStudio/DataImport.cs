@@ -22,7 +22,7 @@ public static class DataImport
             if (new FileInfo(path).Length > 128L * 1024 * 1024) throw new InvalidDataException("CSV exceeds the 128 MiB interchange limit. Split the source before importing.");
             return Csv(File.ReadAllText(path, new UTF8Encoding(false, true)));
         }
-        return Xlsx(path, sheet ?? SheetNames(path).FirstOrDefault() ?? throw new InvalidDataException("The workbook has no worksheet."));
+        return sheet is null ? Xlsx(path) : Xlsx(path, sheet);
     }
 
     public static List<string> SheetNames(string path) => Tabular.ListSheets(path).Select(s => s.Name).ToList();
