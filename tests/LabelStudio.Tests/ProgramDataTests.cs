@@ -20,9 +20,10 @@ public class ProgramDataTests
         Assert.Equal((DieShape.Circle, 15), (circle.Shape, circle.Positions().Count));
         Assert.Single(db.Search("FF1A3SB"));
         Assert.All(db.All(), s => s.Validate());
-        // A personal copy keeps the code; the small-business examples still take the manufacturer layout.
+        // A personal copy keeps the code; the examples still take the manufacturer layout.
         db.SavePersonal(StockDatabase.PersonalCopy(lp, "My LP21/63"));
         Assert.Equal(lp.Id, OperatorTemplate.Example(true).Design.Stock.Id);
+        Assert.Equal(lp.Id, Dg149Examples.Create(0).Stock.Id);
     }
 
     [Fact]

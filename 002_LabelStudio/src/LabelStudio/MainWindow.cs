@@ -119,9 +119,9 @@ public sealed partial class MainWindow : Window
     /// </summary>
     void ReviewCodeHandoff(string[] ids,bool qr){var prepared=PrepareCodeHandoff(ids,qr);var r=ReviewInteraction.Show(codeWindow??(Window)this,Localisation.T("Copy the selected catalogue records to a new label draft? Yes saves the current label job first; No replaces it with Undo available; Cancel keeps it."),Localisation.T("Review label handoff"),MessageBoxButton.YesNoCancel);if(r==MessageBoxResult.Cancel)return;if(r==MessageBoxResult.Yes){var dialog=new Microsoft.Win32.SaveFileDialog{Filter="Label job|*.labeljob",FileName=Job.Title+".labeljob"};if(dialog.ShowDialog(this)!=true)return;Persistence.Save(dialog.FileName,Job);}ApplyCodeHandoff(prepared);}
     /// <summary>
-    /// Single throws unless the stock catalogue has exactly one LP21/63 entry.
+    /// The manufacturer LP21/63: a personal copy keeps the code but is not the handoff's stock.
     /// </summary>
-    LabelJob PrepareCodeHandoff(string[] ids,bool qr)=>CodeCatalogue.Labels(codeSession.Document,ids,qr,Persistence.Catalogue().Single(s=>s.Code=="LP21/63"));
+    LabelJob PrepareCodeHandoff(string[] ids,bool qr)=>CodeCatalogue.Labels(codeSession.Document,ids,qr,Persistence.Catalogue().Single(s=>s.Code=="LP21/63"&&!s.IsPersonal));
     /// <summary>
     /// The job path is cleared so that saving the new draft cannot overwrite the file the previous
     /// job came from.

@@ -7,7 +7,7 @@ public static class Dg149Examples
     public static LabelJob Create(int example)
     {
         if (example is < 0 or > 2) throw new ArgumentOutOfRangeException(nameof(example));
-        var stock = Persistence.Catalogue().Single(s => s.Code == "LP21/63");
+        var stock = Persistence.Catalogue().Single(s => s.Code == "LP21/63" && !s.IsPersonal);
         // Record counts must stay in step with Names and with the count the self-check expects for
         // each example.
         var job = Templates.Sample(stock, new[] { 42, 30, 63 }[example]); job.Title = Names[example]; job.Prefix = ""; job.IdField = "Asset";
