@@ -44,7 +44,7 @@ public sealed partial class MainWindow {
  /// The import notice is set after the startup message, so it replaces it when both apply.
  /// </summary>
  void OnLoaded(object a,RoutedEventArgs b){RefreshAll();if(startupMessage.Length>0)status.Text=startupMessage;if(stockDb.MigrationIssues().Count>0)status.Text="Some older stock files could not be imported; originals are unchanged. See Catalogue import report.";
- }internal static byte[] ConvertToStraightBgra(byte[] bytes){using var stream=new MemoryStream(bytes);var bitmap=new FormatConvertedBitmap(BitmapFrame.Create(stream,BitmapCreateOptions.PreservePixelFormat,BitmapCacheOption.OnLoad),PixelFormats.Bgra32,null,0);var pixels=new byte[196];bitmap.CopyPixels(pixels,28,0);return pixels;}
+ }internal static byte[] ConvertToStraightBgra(byte[] bytes){using var stream=new MemoryStream(bytes);var bitmap=new FormatConvertedBitmap(BitmapFrame.Create(stream,BitmapCreateOptions.PreservePixelFormat,BitmapCacheOption.OnLoad),PixelFormats.Bgra32,null,0);var pixels=new byte[bitmap.PixelWidth*bitmap.PixelHeight*4];bitmap.CopyPixels(pixels,bitmap.PixelWidth*4,0);return pixels;}
  /// <summary>
  /// Unlike Progress&lt;T&gt;, this calls the callback at once on the reporting thread, without
  /// posting to a captured context.

@@ -243,8 +243,9 @@ public static class Artwork
                         readable.Height = textReserve;
                         var humanReadable = Format(value, readable);
                         if (humanReadable.Height > textReserve || humanReadable.MinWidth > codeW) throw new ArgumentException("Human-readable code text does not fit. Enlarge the code box.");
-                        // Human-readable text starts 0.4 mm below the bars.
-                        AddInk(humanReadable.BuildGeometry(new Point(x, barY + codeH + .4)), Colors.Black, j, art, rotation);
+                        // Human-readable text starts 0.4 mm below the bars, or closer when a taller
+                        // line would otherwise run past the bottom of the object box.
+                        AddInk(humanReadable.BuildGeometry(new Point(x, barY + codeH + Math.Min(.4, textReserve - humanReadable.Height))), Colors.Black, j, art, rotation);
                     }
                 }
                 else if (o.Kind == ObjectKind.Image)

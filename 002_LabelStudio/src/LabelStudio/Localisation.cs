@@ -161,7 +161,7 @@ public static class Localisation
         var list = new ComboBox { ItemsSource = Names, SelectedIndex = Array.IndexOf(Codes, Language), MinWidth = 280, FontSize = 18 };
         panel.Children.Add(list);
         panel.Children.Add(UI.Text("Operator manuals and hover help follow your language. Detailed API reference and some technical messages remain in English.", 14, false));
-        panel.Children.Add(UI.Button("Apply", () => { Set(Codes[list.SelectedIndex], false); window.Close(); }));
+        panel.Children.Add(UI.Button("Apply", () => { Set(Codes[list.SelectedIndex]); window.Close(); }));
         panel.Children.Add(UI.Button("Cancel", window.Close));
         window.ShowDialog();
     }

@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window {
     if(dialog.ShowDialog(this)==true)OpenJob(dialog.FileName);
   }
   public void OpenJob(string path) {
-    var opened=Path.GetExtension(path)==".labelplan"
+    var opened=Path.GetExtension(path).Equals(".labelplan",StringComparison.OrdinalIgnoreCase)
       ? Persistence.Read<JobPlan>(path).Job
       : Persistence.Read<LabelJob>(path);
     opened.Stock.Validate();opened.Calibration.Validate();
@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window {
     if(opened.Schema!=1) throw new ArgumentException("This job format is newer than this version.");
     // A plan file clears jobPath, so the next Save asks for a .labeljob name instead of writing
     // over the plan.
-    Change(()=>{Job=opened;jobPath=Path.GetExtension(path)==".labeljob"?path:"";});
+    Change(()=>{Job=opened;jobPath=Path.GetExtension(path).Equals(".labeljob",StringComparison.OrdinalIgnoreCase)?path:"";});
     status.Text="Opened "+Path.GetFileName(path)+" · identifiers have not advanced";
   }
   void Save(bool choose) {

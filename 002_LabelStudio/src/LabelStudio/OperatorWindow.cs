@@ -52,7 +52,7 @@ public sealed class OperatorWindow:Window
   heading.Children.Add(feedback);
   WrapPanel actions=new();heading.Children.Add(actions);
   actions.Children.Add(UI.Button("Check and preview run",Review));
-  actions.Children.Add(UI.Button("Add row",()=>{DataRow row=table.NewRow();table.Rows.Add(row);grid.SelectedItem=table.DefaultView[table.Rows.Count-1];grid.ScrollIntoView(grid.SelectedItem);}));
+  actions.Children.Add(UI.Button("Add row",()=>{DataRow row=table.NewRow();table.Rows.Add(row);grid.SelectedItem=table.DefaultView.Cast<DataRowView>().First(v=>v.Row==row);grid.ScrollIntoView(grid.SelectedItem);}));
   // The selection is copied first because deleting rows changes SelectedItems while it is being
   // iterated.
   actions.Children.Add(UI.Button("Remove selected rows",()=>{foreach(DataRowView row in grid.SelectedItems.OfType<DataRowView>().ToArray())row.Delete();}));

@@ -225,9 +225,9 @@ namespace LabelStudio
             {
                 var dialog = new OpenFileDialog { Filter = "Staff template or run|*.labeltemplate;*.labelrun" };
                 if (dialog.ShowDialog(this) != true) return;
-                // This comparison is case-sensitive, and any file without this exact extension is
-                // read as a template.
-                if (Path.GetExtension(dialog.FileName) == ".labelrun")
+                // The extension is compared without case, as the dialog filter matches it; any other
+                // file is read as a template.
+                if (Path.GetExtension(dialog.FileName).Equals(".labelrun", StringComparison.OrdinalIgnoreCase))
                 {
                     var run = Persistence.Read<OperatorRun>(dialog.FileName);
                     // Only version 1 runs are accepted. Any other version throws before a window

@@ -15,6 +15,7 @@ public sealed class StockDatabase:IDisposable{
  /// Foreign keys enforce the preferences cascade, and without pooling Dispose closes the file.
  /// </summary>
  public StockDatabase(){Directory.CreateDirectory(Persistence.Root);connection=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=DatabasePath,ForeignKeys=true,Pooling=false}.ToString());connection.Open();
+ try{
   if(int.Parse(Scalar("PRAGMA user_version")??"0")>1){connection.Dispose();throw new ArgumentException("This catalogue was created by a newer version of Label Printing Studio. Use that version to open it.");}
  Execute("PRAGMA journal_mode=WAL; PRAGMA busy_timeout=5000;");
  Execute("""
@@ -34,6 +35,7 @@ public sealed class StockDatabase:IDisposable{
  MigrateLegacy();
  // Rebuilds every search_text after bundles and migration, whenever the format marker is not 2.
  if(Scalar("SELECT value FROM metadata WHERE key='search-format'")!="2"){var all=All();using var tx=connection.BeginTransaction();foreach(var s in all)Execute("UPDATE stocks SET search_text=$q WHERE id=$id",tx,("$q",SearchText(s)),("$id",s.Id));Execute("INSERT OR REPLACE INTO metadata VALUES('search-format','2')",tx);tx.Commit();}
+ }catch{connection.Dispose();throw;}
 }
  private SqliteCommand Command(string sql,SqliteTransaction? tx,params(string,object?)[] args){var c=connection.CreateCommand();c.CommandText=sql;c.Transaction=tx;foreach(var(k,v)in args)c.Parameters.AddWithValue(k,v);return c;}
  private void Execute(string sql,params(string,object?)[] args)=>Execute(sql,null,args);

@@ -129,9 +129,9 @@ public static class ReviewInteraction
                 // DataRowView before apply. A false result means validation failed.
                 if (!grid.CommitEdit(DataGridEditingUnit.Cell, true) || !grid.CommitEdit(DataGridEditingUnit.Row, true))
                     throw new InvalidDataException("Correct the active cell first.");
-                // Apply runs before Close, so if it throws the dialog stays open and shows the
-                // message in status.
-                apply(draft); window.Close(); if (write) save?.Invoke();
+                // Apply and save run before Close, so if either throws the dialog stays open and
+                // shows the message in status.
+                apply(draft); if (write) save?.Invoke(); window.Close();
             }
             catch (Exception exception) { status.Text = exception.Message; }
         }
