@@ -39,7 +39,7 @@ public static class Tabular
             else{if(closed)throw new InvalidDataException("Unexpected text after a closing quote. Correct the CSV quoting; no records imported.");if(c=='"'){if(cell.Length!=0)throw new InvalidDataException("Quote inside an unquoted CSV cell.");quoted=true;meaningful=true;}else cell.Append(c);if(cell.Length>1_000_000)throw new InvalidDataException("A CSV cell exceeds one million characters.");}}
         // The last record is flushed even without a trailing newline. A file ending in a closing
         // quote still ends its row.
-        cancellation.ThrowIfCancellationRequested();if(quoted)throw new InvalidDataException("Unfinished quoted CSV cell.");if((started||row.Count>0||cell.Length>0)||closed)EndRow();if(records.Count==0)throw new InvalidDataException("The file has no header row.");var t=new Table(records[0],records.Skip(1).ToList());Validate(t);return t;}
+        cancellation.ThrowIfCancellationRequested();if(quoted)throw new InvalidDataException("Unfinished quoted CSV cell.");if(started||row.Count>0||cell.Length>0||closed)EndRow();if(records.Count==0)throw new InvalidDataException("The file has no header row.");var t=new Table(records[0],records.Skip(1).ToList());Validate(t);return t;}
     /// <summary>
     /// Headers are compared case-insensitively, so "Name" and "name" count as duplicates.
     /// </summary>
@@ -50,7 +50,7 @@ public static class Tabular
         // Text starting with = + - or @ after leading spaces gets a leading apostrophe, unless it
         // parses as an invariant number. For example, "=SUM(A1)" becomes "'=SUM(A1)" while "-12.5"
         // stays unchanged. Every field is quoted.
-        string Q(string value){var v=value.TrimStart();decimal dummy;if(spreadsheetSafe&&v.Length>0&&"=+-@".Contains(v[0])&&!decimal.TryParse(v,NumberStyles.Number,CultureInfo.InvariantCulture,out dummy))value="'"+value;return "\""+value.Replace("\"","\"\"")+"\"";}
+        string Q(string value){var v=value.TrimStart();if(spreadsheetSafe&&v.Length>0&&"=+-@".Contains(v[0])&&!decimal.TryParse(v,NumberStyles.Number,CultureInfo.InvariantCulture,out _))value="'"+value;return "\""+value.Replace("\"","\"\"")+"\"";}
         writer.WriteLine(string.Join(',',table.Headers.Select(Q)));
         // Progress stops at 99 during writing. It reaches 100 only after the file has been
         // replaced.
@@ -92,7 +92,7 @@ public static class Tabular
     /// <summary>
     /// The Excel cell length limit is checked before any file is touched.
     /// </summary>
-    public static void WriteXlsx(string path,Table table,CancellationToken cancellation=default,IProgress<int>? progress=null){Validate(table);if((table.Headers.Concat(table.Rows.SelectMany(r=>r))).Any(v=>v.Length>32_767))throw new InvalidDataException("An Excel cell exceeds 32,767 characters. Use the project format to retain this text.");AtomicWrite(path,output=>{using var zip=new ZipArchive(output,ZipArchiveMode.Create,true);XNamespace ct="http://schemas.openxmlformats.org/package/2006/content-types";
+    public static void WriteXlsx(string path,Table table,CancellationToken cancellation=default,IProgress<int>? progress=null){Validate(table);if(table.Headers.Concat(table.Rows.SelectMany(r=>r)).Any(v=>v.Length>32_767))throw new InvalidDataException("An Excel cell exceeds 32,767 characters. Use the project format to retain this text.");AtomicWrite(path,output=>{using var zip=new ZipArchive(output,ZipArchiveMode.Create,true);XNamespace ct="http://schemas.openxmlformats.org/package/2006/content-types";
         Part(zip,"[Content_Types].xml",new(new XElement(ct+"Types",new XElement(ct+"Default",new XAttribute("Extension","rels"),new XAttribute("ContentType","application/vnd.openxmlformats-package.relationships+xml")),new XElement(ct+"Default",new XAttribute("Extension","xml"),new XAttribute("ContentType","application/xml")),new XElement(ct+"Override",new XAttribute("PartName","/xl/workbook.xml"),new XAttribute("ContentType","application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml")),new XElement(ct+"Override",new XAttribute("PartName","/xl/worksheets/sheet1.xml"),new XAttribute("ContentType","application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml")))));
         Part(zip,"_rels/.rels",new(new XElement(P+"Relationships",new XElement(P+"Relationship",new XAttribute("Id","rId1"),new XAttribute("Type",R.NamespaceName+"/officeDocument"),new XAttribute("Target","xl/workbook.xml")))));
         Part(zip,"xl/workbook.xml",new(new XElement(S+"workbook",new XAttribute(XNamespace.Xmlns+"r",R),new XElement(S+"sheets",new XElement(S+"sheet",new XAttribute("name","Data"),new XAttribute("sheetId",1),new XAttribute(R+"id","rId1"))))));
