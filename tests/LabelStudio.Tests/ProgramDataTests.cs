@@ -23,7 +23,7 @@ public class ProgramDataTests
         // A personal copy keeps the code; the examples still take the manufacturer layout.
         db.SavePersonal(StockDatabase.PersonalCopy(lp, "My LP21/63"));
         Assert.Equal(lp.Id, OperatorTemplate.Example(true).Design.Stock.Id);
-        Assert.Equal(lp.Id, Dg149Examples.Create(0).Stock.Id);
+        Assert.Equal(lp.Id, LabelExamples.Create(0).Stock.Id);
     }
 
     [Fact]

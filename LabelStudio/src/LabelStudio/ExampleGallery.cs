@@ -7,10 +7,10 @@ namespace LabelStudio;
 public sealed partial class MainWindow
 {
     /// <summary>
-    /// The open examples gallery (ShowDg149Examples builds it): its controls and the handlers that
+    /// The open examples gallery (ShowLabelExamples builds it): its controls and the handlers that
     /// search, scale, translate, load and forget it.
     /// </summary>
-    internal sealed class Dg149GalleryState
+    internal sealed class ExampleGalleryState
     {
         internal MainWindow owner = null!;
         internal Window window = null!;
@@ -33,7 +33,7 @@ public sealed partial class MainWindow
                 var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Portable label job|*.labeljob", FileName = owner.Job.Title + ".labeljob" };
                 if (dialog.ShowDialog(window) == true) target = dialog.FileName;
             }
-            if (owner.ApplyDg149Example(choice.SelectedIndex, decision, target!)) window.Close();
+            if (owner.ApplyLabelExample(choice.SelectedIndex, decision, target!)) window.Close();
         }
 
         /// <summary>Shows the paragraphs whose translated text holds the search text.</summary>
@@ -45,7 +45,7 @@ public sealed partial class MainWindow
 
         internal void DetachLanguage(object? sender, EventArgs e) => Localisation.LanguageChanged -= Retranslate;
 
-        internal void ForgetGallery(object? sender, EventArgs e) { if (ReferenceEquals(owner.dg149Gallery, window)) owner.dg149Gallery = null; }
+        internal void ForgetGallery(object? sender, EventArgs e) { if (ReferenceEquals(owner.exampleGallery, window)) owner.exampleGallery = null; }
 
         /// <summary>F1 opens the operator manual and Escape closes the gallery.</summary>
         internal void GalleryKeyDown(object sender, KeyEventArgs e)
@@ -57,19 +57,19 @@ public sealed partial class MainWindow
         void Filter()
         {
             for (int i = 0; i < blocks.Length; i++)
-                blocks[i].Visibility = Localisation.T(Dg149ExampleGuide.Paragraphs[i]).Contains(search.Text, StringComparison.OrdinalIgnoreCase) ? Visibility.Visible : Visibility.Collapsed;
+                blocks[i].Visibility = Localisation.T(LabelExampleGuide.Paragraphs[i]).Contains(search.Text, StringComparison.OrdinalIgnoreCase) ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 
     /// <summary>Keeps the open examples gallery's title in the language just chosen.</summary>
-    void AppendDg149Examples() { if (dg149Gallery != null) dg149Gallery.Title = Localisation.T("Examples and workflows"); }
+    void RetitleExampleGallery() { if (exampleGallery != null) exampleGallery.Title = Localisation.T("Examples and workflows"); }
 }
 
 /// <summary>
 /// Who the examples are for and the scenarios they show, one paragraph each; the interface
 /// translations hold every paragraph.
 /// </summary>
-internal static class Dg149ExampleGuide
+internal static class LabelExampleGuide
 {
     internal static readonly string[] Paragraphs =
     [

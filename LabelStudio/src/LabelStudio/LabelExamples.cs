@@ -1,6 +1,6 @@
 namespace LabelStudio;
 
-public static class Dg149Examples
+public static class LabelExamples
 {
     public static readonly string[] Names = ["Warehouse QR — 42 records", "Workshop tools — 30 records", "Community mailing — 63 records"];
 
@@ -32,11 +32,11 @@ public static class Dg149Examples
     }
 }
 
-public static class Dg149ExamplesVerification
+public static class LabelExamplesVerification
 {
     public static IEnumerable<string> Run(string output)
     {
-        var folder = Path.Combine(output, "dg149"); Directory.CreateDirectory(folder); var checks = new List<string>();
+        var folder = Path.Combine(output, "examples"); Directory.CreateDirectory(folder); var checks = new List<string>();
         // The first failure throws, so later checks are skipped and results.json is never written.
         void Check(bool ok, string label) { if (!ok) throw new Exception(label); checks.Add("PASS " + label); }
         Check(!LicensingClient.OfflineBypassAvailable && !LicensingClient.OfflineBypassActive, "Standard production candidate excludes owner bypass");
@@ -44,7 +44,7 @@ public static class Dg149ExamplesVerification
         {
             // The JSON snapshot is taken before any save or export so it can show later that the
             // round trip and the exports leave the job unchanged.
-            var job = Dg149Examples.Create(e); var json = System.Text.Json.JsonSerializer.Serialize(job, Persistence.Options); var plan = Plans.Freeze(job);
+            var job = LabelExamples.Create(e); var json = System.Text.Json.JsonSerializer.Serialize(job, Persistence.Options); var plan = Plans.Freeze(job);
             Check(job.Records.Count == new[] { 42, 30, 63 }[e], "Substantial example record count " + e);
             Check(Artwork.Check(plan).Count == 0, "Complete example artwork preflight " + e);
             // Only selected rows print, each once per unit of quantity.
@@ -82,7 +82,7 @@ public static class Dg149ExamplesVerification
             Check(System.Text.Json.JsonSerializer.Serialize(job, Persistence.Options) == json, "Proof/export leaves editable data unchanged " + e);
         }
         // MainWindow is a WPF window, so this part has to run on an STA thread.
-        var window = new MainWindow(); window.VerifyDg149Examples(folder, checks); window.Close();
+        var window = new MainWindow(); window.VerifyLabelExamples(folder, checks); window.Close();
         File.WriteAllText(Path.Combine(folder, "results.json"), System.Text.Json.JsonSerializer.Serialize(new { count = checks.Count, checks, note = "Synthetic software evidence; physical print/scan and native linguistic qualification pending." }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })); return checks;
     }
 }

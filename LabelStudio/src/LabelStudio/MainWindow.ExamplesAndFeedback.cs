@@ -23,18 +23,18 @@ public sealed partial class MainWindow:Window
 {
     public LabelJob Job{get;private set;}=new();
 
-internal void VerifyDg149Examples(string path, List<string> checks)
+internal void VerifyLabelExamples(string path, List<string> checks)
 {
  void Check(bool ok, string label) {if(!ok) throw new Exception(label); checks.Add("PASS "+label);}
  // Autosave is stopped so no save runs while the examples replace the job.
  autosave.Stop(); Show();
  // Serialized JSON is the equality test for the whole job, calibration included.
  string unchanged=JsonSerializer.Serialize(Job,Persistence.Options);
- Check(!ApplyDg149Example(0,MessageBoxResult.Cancel)&&JsonSerializer.Serialize(Job,Persistence.Options)==unchanged,"Cancel example leaves current job unchanged");
+ Check(!ApplyLabelExample(0,MessageBoxResult.Cancel)&&JsonSerializer.Serialize(Job,Persistence.Options)==unchanged,"Cancel example leaves current job unchanged");
  // Answering Yes without a save path must also return false and leave the job untouched.
- Check(!ApplyDg149Example(0,MessageBoxResult.Yes)&&JsonSerializer.Serialize(Job,Persistence.Options)==unchanged,"Cancelled Save As leaves current job unchanged");
+ Check(!ApplyLabelExample(0,MessageBoxResult.Yes)&&JsonSerializer.Serialize(Job,Persistence.Options)==unchanged,"Cancelled Save As leaves current job unchanged");
  string savedJob=System.IO.Path.Combine(path,"saved-before-example.labeljob");
- Check(ApplyDg149Example(0,MessageBoxResult.Yes,savedJob),"Save-first example workflow succeeds");
+ Check(ApplyLabelExample(0,MessageBoxResult.Yes,savedJob),"Save-first example workflow succeeds");
  Check(JsonSerializer.Serialize(Persistence.Read<LabelJob>(savedJob),Persistence.Options)==unchanged,"Save-first preserves exact earlier job including calibration");
  Undo(false);
  Check(JsonSerializer.Serialize(Job,Persistence.Options)==unchanged,"Example replacement Undo restores complete earlier job");
@@ -42,12 +42,12 @@ internal void VerifyDg149Examples(string path, List<string> checks)
  int[] exampleRecords={42,30,63};
  for(int i=0;i<3;i++)
  {
-  ApplyDg149Example(i,MessageBoxResult.No);
+  ApplyLabelExample(i,MessageBoxResult.No);
   // An empty jobPath means saving an example cannot overwrite the user's earlier file.
   Check(Job.Records.Count==exampleRecords[i]&&jobPath.Length==0,"Actual editor loads substantial example without reusing customer path "+i);
   tabs.SelectedIndex=1;RefreshAll();SaveUi(System.IO.Path.Combine(path,"example-ui-"+i+".png"));
  }
- Window gallery=ShowDg149Examples();
+ Window gallery=ShowLabelExamples();
  Check(IsEnabled&&gallery.IsVisible,"Gallery is a modeless companion");
  string beforeLanguage=JsonSerializer.Serialize(Job,Persistence.Options);
  string[] codes={"en","de","fr","es","it","pt"};
@@ -61,8 +61,8 @@ internal void VerifyDg149Examples(string path, List<string> checks)
    "Load example into editor","Speak…"}.All(t=>code=="en"||Localisation.T(t)!=t),
     "Gallery primary labels translated "+code);
   Check(gallery.Title==Localisation.T("Examples and workflows"),"Gallery title follows language "+code);
-  Check(Dg149ExampleGuide.Paragraphs.All(t=>code=="en"||Localisation.T(t)!=t)
-   &&Dg149Examples.Names.All(t=>code=="en"||Localisation.T(t)!=t),
+  Check(LabelExampleGuide.Paragraphs.All(t=>code=="en"||Localisation.T(t)!=t)
+   &&LabelExamples.Names.All(t=>code=="en"||Localisation.T(t)!=t),
     "Audience/scenarios/example names translated "+code);
   FrameworkElement exactGallery=(FrameworkElement)((ContentControl)gallery).Content;
   // A fixed 780×700 layout at 96 DPI gives every language's PNG the same pixel size, whatever the
@@ -81,21 +81,21 @@ internal void VerifyDg149Examples(string path, List<string> checks)
  Localisation.Set("en");
  Check(JsonSerializer.Serialize(Job,Persistence.Options)==beforeLanguage,"Language switches preserve data and calibration");
  gallery.Close();
- VerifyDg149Feedback(path, checks);
+ VerifyFeedback(path, checks);
  Check(!LicensingClient.OfflineBypassActive,"Examples do not enable production bypass");
 }
- private string Dg149FeedbackFolder=>System.IO.Path.Combine(Persistence.Root,"Feedback");
-internal void InitializeDg149Feedback(Menu menu)
+ private string FeedbackFolder=>System.IO.Path.Combine(Persistence.Root,"Feedback");
+internal void InitializeFeedback(Menu menu)
 {
- menu.Items.Add(Item("If it only did…",()=>DesktopFeedback.Show(this,"PRINT LABEL STUDIO","0.5.1",Dg149FeedbackFolder),true));
+ menu.Items.Add(Item("If it only did…",()=>DesktopFeedback.Show(this,"PRINT LABEL STUDIO","0.5.1",FeedbackFolder),true));
 }
-internal void VerifyDg149Feedback(string path,List<string> checks)
+internal void VerifyFeedback(string path,List<string> checks)
 {
  void Check(bool ok,string label){if(!ok)throw new Exception(label);checks.Add("PASS "+label+"\n");}
  DesktopFeedback.VerifyDelivery(System.IO.Path.Combine(path,"feedback-delivery"));
  string job=Persistence.Fingerprint(Job);
  string text="If it only did: preserve café and my exact wording.\nSecond line";
- string stored=DesktopFeedback.Save(Dg149FeedbackFolder,"PRINT LABEL STUDIO","0.5.1","Examples",text);
+ string stored=DesktopFeedback.Save(FeedbackFolder,"PRINT LABEL STUDIO","0.5.1","Examples",text);
  FeedbackRecord record=JsonSerializer.Deserialize<FeedbackRecord>(System.IO.File.ReadAllText(stored));
  Check(record.Product=="PRINT LABEL STUDIO"&&record.Version=="0.5.1"&&record.Context=="Examples"&&record.Text==text&&record.Created<=DateTimeOffset.UtcNow,"Feedback durable record preserves product/version/context/exact Unicode wording");
  // The hash of the stored bytes shows that ResetPreferences leaves the feedback file byte-for-byte
@@ -103,12 +103,12 @@ internal void VerifyDg149Feedback(string path,List<string> checks)
  string hash=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.IO.File.ReadAllBytes(stored)));
  ResetPreferences();
  Check(System.IO.File.Exists(stored)&&Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.IO.File.ReadAllBytes(stored)))==hash&&Persistence.Fingerprint(Job)==job,"Factory settings preserve feedback and current job");
- int existing=System.IO.Directory.GetFiles(Dg149FeedbackFolder,"*.json").Length;
+ int existing=System.IO.Directory.GetFiles(FeedbackFolder,"*.json").Length;
  bool blocked=false;
  // 20,001 characters must raise InvalidDataException without adding a *.json record.
- try{DesktopFeedback.Save(Dg149FeedbackFolder,"PRINT LABEL STUDIO","0.5.1","",new string('x',20001));}
+ try{DesktopFeedback.Save(FeedbackFolder,"PRINT LABEL STUDIO","0.5.1","",new string('x',20001));}
  catch(InvalidDataException){blocked=true;}
- Check(blocked&&System.IO.Directory.GetFiles(Dg149FeedbackFolder,"*.json").Length==existing,"Feedback length hold adds no incomplete record");
+ Check(blocked&&System.IO.Directory.GetFiles(FeedbackFolder,"*.json").Length==existing,"Feedback length hold adds no incomplete record");
  // A file is created where the folder would be, so saving into it must raise IOException and leave
  // this file intact.
  string blockedFolder=System.IO.Path.Combine(path,"blocked-feedback");System.IO.File.WriteAllText(blockedFolder,"preserve");
@@ -117,7 +117,7 @@ internal void VerifyDg149Feedback(string path,List<string> checks)
  Check(blocked&&System.IO.File.ReadAllText(blockedFolder)=="preserve"&&System.IO.File.Exists(stored),"Feedback failure preserves existing records");
  foreach(bool fail in new[]{false,true})
  {
-  string target=fail?blockedFolder:Dg149FeedbackFolder;
+  string target=fail?blockedFolder:FeedbackFolder;
   Exception failure=null;
   // The feedback dialog opens modally and blocks, so its automation is queued on a timer
   // beforehand. The timer stops itself on its first tick, so it acts only once.
@@ -147,7 +147,7 @@ internal void VerifyDg149Feedback(string path,List<string> checks)
  }
  Check(Persistence.Fingerprint(Job)==job,"Feedback capture never alters label job");
  string export=System.IO.Path.Combine(path,"feedback-export.json");
- DesktopSettings.AtomicSave(export,Directory.GetFiles(Dg149FeedbackFolder,"*.json").Select(f=>JsonSerializer.Deserialize<FeedbackRecord>(System.IO.File.ReadAllText(f))).ToArray());
+ DesktopSettings.AtomicSave(export,Directory.GetFiles(FeedbackFolder,"*.json").Select(f=>JsonSerializer.Deserialize<FeedbackRecord>(System.IO.File.ReadAllText(f))).ToArray());
  Check(JsonSerializer.Deserialize<FeedbackRecord[]>(System.IO.File.ReadAllText(export)).Any(x=>x.Text==text),"Feedback export retains original wording without outgoing messages");
 }
 private void ApplyWhiteBackgroundRemoval(int tolerance)

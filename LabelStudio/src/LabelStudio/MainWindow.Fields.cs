@@ -69,7 +69,7 @@ public sealed partial class MainWindow
     DesktopPreferences preferences = new();
     LicenceRenewalController? renewal;
     OperatorManualWindow? operatorManual, apiManual;
-    Window? dg149Gallery;
+    Window? exampleGallery;
 
     // Code catalogue and scanner windows.
     readonly CodeCatalogueSession codeSession = new();

@@ -88,8 +88,8 @@ public sealed partial class MainWindow : Window {
     Closed+=(_,_)=>{autosave.Stop();try{SaveRecovery();}catch{}StopApi();stockDb.Dispose();};
     InitializeBusiness(menu);
     InitializeWorkspace(menu);
-    InitializeDg149Examples(menu);
-    InitializeDg149Feedback(menu);
+    InitializeLabelExamples(menu);
+    InitializeFeedback(menu);
     InitializeCodeCatalogue(menu);
     InitializeScanReview(menu);
     // The import warning replaces the startup message when both apply.

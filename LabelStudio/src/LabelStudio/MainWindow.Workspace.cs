@@ -61,10 +61,10 @@ public sealed partial class MainWindow:Window{ void DesignUp(object s,MouseButto
             // SelectionChanged is a routed event that bubbles from lists and combo boxes inside
             // the tabs. Only changes raised by tabs itself count as a tab switch.
             SizeChanged+=(_,_)=>PreferencesChanged();tabs.SelectionChanged+=(_,e)=>{if(ReferenceEquals(e.Source,tabs))PreferencesChanged();};designZoom.ValueChanged+=(_,_)=>PreferencesChanged();snap.Click+=(_,_)=>PreferencesChanged();
-            Localisation.LanguageChanged+=AppendDg149Examples;Localisation.LanguageChanged+=LanguageChanged;
+            Localisation.LanguageChanged+=RetitleExampleGallery;Localisation.LanguageChanged+=LanguageChanged;
             // The timer is stopped so a pending tick cannot save after closing, and the language
             // handler is removed because this window no longer needs it.
-            Closing+=(_,_)=>{preferenceTimer.Stop();Localisation.LanguageChanged-=AppendDg149Examples;Localisation.LanguageChanged-=LanguageChanged;if(preferences.AutoSave)try{SavePreferences();}catch(Exception ex){MessageBox.Show(this,"Settings could not be saved: "+ex.Message,"PRINT LABEL STUDIO");}};
+            Closing+=(_,_)=>{preferenceTimer.Stop();Localisation.LanguageChanged-=RetitleExampleGallery;Localisation.LanguageChanged-=LanguageChanged;if(preferences.AutoSave)try{SavePreferences();}catch(Exception ex){MessageBox.Show(this,"Settings could not be saved: "+ex.Message,"PRINT LABEL STUDIO");}};
             // When no settings file exists, the current language and hover state become the
             // initial preferences.
             try{if(File.Exists(PreferencesPath)){preferences=Persistence.Read<DesktopPreferences>(PreferencesPath);preferences.Validate();}else{preferences=new DesktopPreferences{Language=Localisation.Language,Hover=HoverHelp.Enabled};}
@@ -117,25 +117,25 @@ public sealed partial class MainWindow:Window{ void DesignUp(object s,MouseButto
             ResetPreferences();if(preferences.AutoSave||preferences.StartupWorkspace.Length!=0||Localisation.Language!="en"||!HoverHelp.Enabled)throw new Exception("Factory reset defaults failed");if(Persistence.Fingerprint(Job)!=document||!File.Exists(path))throw new Exception("Reset changed document or named workspace");var backupFile=Directory.GetFiles(Path.Combine(Persistence.Root,"SettingsBackups"),"*.labelsettings").OrderBy(x=>x).Last();var restored=Persistence.Read<DesktopPreferences>(backupFile);restored.Validate();ApplyWorkspace(restored.Layout);
             if(!inches||Math.Abs(designZoom.Value-1.7)>.001)throw new Exception("Settings backup could not restore layout");}
 
-        internal void InitializeDg149Examples(Menu menu)=>menu.Items.Add(Item("Examples and workflows…",()=>ShowDg149Examples(),true));
+        internal void InitializeLabelExamples(Menu menu)=>menu.Items.Add(Item("Examples and workflows…",()=>ShowLabelExamples(),true));
 
         /// <summary>
         /// Only one gallery exists at a time. A second call activates the open one. Closing it
-        /// detaches the language handler and clears dg149Gallery, so the next call builds a new
+        /// detaches the language handler and clears exampleGallery, so the next call builds a new
         /// window. The paragraphs start at 16, which matches the slider's initial value.
         /// </summary>
-        internal Window ShowDg149Examples(){var dialogInstance=new Dg149GalleryState{owner=this};if(dg149Gallery!=null){dg149Gallery.Activate();return dg149Gallery;}var dialogState=dialogInstance;var dialog=new Window{Owner=this,Title=Localisation.T("Examples and workflows"),Background=Brushes.White,Width=820,Height=760,MinWidth=620,MinHeight=520,WindowStartupLocation=WindowStartupLocation.CenterOwner};dialogState.window=dialog;dg149Gallery=dialogInstance.window;var root=new DockPanel{Margin=new Thickness(18),Background=Brushes.White};dialog.Content=root;var top=new StackPanel();DockPanel.SetDock(top,Dock.Top);root.Children.Add(top);top.Children.Add(UI.Text("Choose a complete example",20,true));dialogInstance.choice=UI.Choice(top,"Examples",Dg149Examples.Names,Dg149Examples.Names[0]);var load=UI.Button("Load example into editor",dialogInstance.LoadSelected);top.Children.Add(load);load.ToolTip=Localisation.T("Review replacing the current draft. Save first, use Undo after replacement, or cancel without changing anything.");var scroll=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto};root.Children.Add(scroll);var content=new StackPanel();scroll.Content=content;top.Children.Add(UI.Text("Search help",12,true));dialogInstance.search=new TextBox();top.Children.Add(SpeechEntry.WithButton(dialogInstance.search,"Search help"));top.Children.Add(UI.Text("Text size",12,true));dialogInstance.textSize=new Slider{Minimum=12,Maximum=26,Value=16,ToolTip=Localisation.T("Text size")};top.Children.Add(dialogInstance.textSize);dialogInstance.blocks=Dg149ExampleGuide.Paragraphs.Select(text=>UI.Text(text,16,false)).ToArray();foreach(var block in dialogInstance.blocks)content.Children.Add(block);dialogInstance.search.TextChanged+=dialogInstance.SearchChanged;dialogInstance.textSize.ValueChanged+=dialogInstance.TextSizeChanged;Localisation.LanguageChanged+=dialogInstance.Retranslate;dialogInstance.window.Closed+=dialogInstance.DetachLanguage;dialog.PreviewKeyDown+=dialogInstance.GalleryKeyDown;dialogInstance.window.Closed+=dialogInstance.ForgetGallery;dialog.Show();return dialog;}
+        internal Window ShowLabelExamples(){var dialogInstance=new ExampleGalleryState{owner=this};if(exampleGallery!=null){exampleGallery.Activate();return exampleGallery;}var dialogState=dialogInstance;var dialog=new Window{Owner=this,Title=Localisation.T("Examples and workflows"),Background=Brushes.White,Width=820,Height=760,MinWidth=620,MinHeight=520,WindowStartupLocation=WindowStartupLocation.CenterOwner};dialogState.window=dialog;exampleGallery=dialogInstance.window;var root=new DockPanel{Margin=new Thickness(18),Background=Brushes.White};dialog.Content=root;var top=new StackPanel();DockPanel.SetDock(top,Dock.Top);root.Children.Add(top);top.Children.Add(UI.Text("Choose a complete example",20,true));dialogInstance.choice=UI.Choice(top,"Examples",LabelExamples.Names,LabelExamples.Names[0]);var load=UI.Button("Load example into editor",dialogInstance.LoadSelected);top.Children.Add(load);load.ToolTip=Localisation.T("Review replacing the current draft. Save first, use Undo after replacement, or cancel without changing anything.");var scroll=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto};root.Children.Add(scroll);var content=new StackPanel();scroll.Content=content;top.Children.Add(UI.Text("Search help",12,true));dialogInstance.search=new TextBox();top.Children.Add(SpeechEntry.WithButton(dialogInstance.search,"Search help"));top.Children.Add(UI.Text("Text size",12,true));dialogInstance.textSize=new Slider{Minimum=12,Maximum=26,Value=16,ToolTip=Localisation.T("Text size")};top.Children.Add(dialogInstance.textSize);dialogInstance.blocks=LabelExampleGuide.Paragraphs.Select(text=>UI.Text(text,16,false)).ToArray();foreach(var block in dialogInstance.blocks)content.Children.Add(block);dialogInstance.search.TextChanged+=dialogInstance.SearchChanged;dialogInstance.textSize.ValueChanged+=dialogInstance.TextSizeChanged;Localisation.LanguageChanged+=dialogInstance.Retranslate;dialogInstance.window.Closed+=dialogInstance.DetachLanguage;dialog.PreviewKeyDown+=dialogInstance.GalleryKeyDown;dialogInstance.window.Closed+=dialogInstance.ForgetGallery;dialog.Show();return dialog;}
         /// <summary>
         /// Cancel or None returns false with the job untouched. Yes saves a copy of the current job
         /// first, and returns false if no path was given. No replaces the job without saving. Any
         /// other result throws.
         /// </summary>
-        internal bool ApplyDg149Example(int index,MessageBoxResult decision,string savePath=null){if(decision==MessageBoxResult.Cancel||decision==MessageBoxResult.None)return false;
+        internal bool ApplyLabelExample(int index,MessageBoxResult decision,string savePath=null){if(decision==MessageBoxResult.Cancel||decision==MessageBoxResult.None)return false;
             if(decision==MessageBoxResult.Yes){if(string.IsNullOrWhiteSpace(savePath))return false;Persistence.Save(savePath,Persistence.Clone(Job));}
             else if(decision!=MessageBoxResult.No)throw new ArgumentException("Choose save, replace or cancel.");
-            LoadDg149Example(index);return true;}
-        internal void LoadDg149Example(int index){
-            var example=Dg149Examples.Create(index);
+            LoadLabelExample(index);return true;}
+        internal void LoadLabelExample(int index){
+            var example=LabelExamples.Create(index);
             var issues=Artwork.Check(Plans.Freeze(example));
             // The example is checked before Change, so a failing example throws and leaves the
             // current job in place.

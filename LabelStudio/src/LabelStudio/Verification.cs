@@ -23,7 +23,7 @@ public static class Verification
         void Check(string name, Action action) { try { action(); results.Add("PASS " + name); } catch (Exception e) { results.Add("FAIL " + name + ": " + e.Message); File.WriteAllLines(Path.Combine(path, "checks.txt"), results); throw new Exception(name + ": " + e.Message, e); } }
         if (File.Exists(Path.Combine(path, "failure.txt"))) File.Delete(Path.Combine(path, "failure.txt"));
         results.AddRange(DataExportVerification.Run(path));
-        results.AddRange(Dg149ExamplesVerification.Run(path));
+        results.AddRange(LabelExamplesVerification.Run(path));
         var stocks = Persistence.Catalogue();
         void Validate()
         {
