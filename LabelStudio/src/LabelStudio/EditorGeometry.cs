@@ -136,20 +136,19 @@ public static class EditorGeometry
             const int opposites = 4;
             var anchor = points[(handle + opposites) % 8];
             // Width changes unless the handle is 1 or 5; height changes unless it is 3 or 7.
-            var vary = handle != 1 && handle != 5; var horizontal = handle != 3 && handle != 7;
+            var varyWidth = handle != 1 && handle != 5; var varyHeight = handle != 3 && handle != 7;
             var left = handle is 0 or 6 or 7; var top = handle is 0 or 1 or 2;
-            var width = vary ? Math.Max(.2, left ? anchor.X - local.X : local.X - anchor.X) : source.Width;
-            var height = horizontal ? Math.Max(.2, top ? anchor.Y - local.Y : local.Y - anchor.Y) : source.Height;
+            var width = varyWidth ? Math.Max(.2, left ? anchor.X - local.X : local.X - anchor.X) : source.Width;
+            var height = varyHeight ? Math.Max(.2, top ? anchor.Y - local.Y : local.Y - anchor.Y) : source.Height;
             // Corner handles, constrain and QR codes keep the aspect ratio, using the larger of
             // the two factors.
-            if ((vary && horizontal) || constrain || source.Kind == ObjectKind.QR)
-            { var scale = vary && horizontal ? Math.Max(width / source.Width, height / source.Height) : vary ? width / source.Width : height / source.Height; width = source.Width * scale; height = source.Height * scale; }
-            var localX = vary ? left ? anchor.X - width : anchor.X : anchor.X - width / 2; var localY = horizontal ? top ? anchor.Y - height : anchor.Y : anchor.Y - height / 2;
-            const int x = 2;
+            if ((varyWidth && varyHeight) || constrain || source.Kind == ObjectKind.QR)
+            { var scale = varyWidth && varyHeight ? Math.Max(width / source.Width, height / source.Height) : varyWidth ? width / source.Width : height / source.Height; width = source.Width * scale; height = source.Height * scale; }
+            var localX = varyWidth ? left ? anchor.X - width : anchor.X : anchor.X - width / 2; var localY = varyHeight ? top ? anchor.Y - height : anchor.Y : anchor.Y - height / 2;
             // The new centre is rotated back about the old centre so the anchor stays still on
             // screen.
-            var center = rotation.Transform(new Point(localX + width / 2, localY + height / x));
-            result.X = center.X - width / x; result.Y = center.Y - height / x; result.Width = width; result.Height = height; return;
+            var center = rotation.Transform(new Point(localX + width / 2, localY + height / 2));
+            result.X = center.X - width / 2; result.Y = center.Y - height / 2; result.Width = width; result.Height = height; return;
         }
         // A multi-object resize always starts from original, so repeated drag steps never build on
         // earlier results.

@@ -204,8 +204,8 @@ public sealed partial class MainWindow : Window
         // Zoom is the smaller of the width and height ratios, clamped to the slider range. A 100
         // mm stock with 2 mm bleed is 104 × 3.78 ≈ 393 px at zoom 1, so 786 free pixels give zoom
         // 2.
-        designZoom.Value = Math.Clamp(Math.Min(available / ((Job.Stock.Width + 2 * Job.Bleed) * (96 / 25.4)),
-            availableHeight / ((Job.Stock.Height + 2 * Job.Bleed) * (96 / 25.4))), designZoom.Minimum, designZoom.Maximum);
+        designZoom.Value = Math.Clamp(Math.Min(available / ((Job.Stock.Width + 2 * Job.Bleed) * Artwork.Dip),
+            availableHeight / ((Job.Stock.Height + 2 * Job.Bleed) * Artwork.Dip)), designZoom.Minimum, designZoom.Maximum);
     }
     void SizeSelection(double factor)
     {
@@ -277,7 +277,7 @@ public sealed partial class MainWindow : Window
         // Converts view pixels to millimetres measured from the trim edge. 96/25.4 is about 3.78
         // px per mm at zoom 1, and the view starts at the bleed edge. At zoom 2 with 3 mm bleed,
         // pixel 75.6 gives 75.6 / 7.56 − 3 = 7 mm.
-        return new Point(p.X / ((96 / 25.4) * designView.Zoom) - Job.Bleed, p.Y / ((96 / 25.4) * designView.Zoom) - Job.Bleed);
+        return new Point(p.X / (Artwork.Dip * designView.Zoom) - Job.Bleed, p.Y / (Artwork.Dip * designView.Zoom) - Job.Bleed);
     }
     Point[] SelectionHandles()
     {
@@ -297,7 +297,7 @@ public sealed partial class MainWindow : Window
         if (Selected.Count == 0 || Selected.Any(o => o.Locked)) return -1;
         // Six screen pixels are converted to millimetres, so the grab area looks the same at any
         // zoom. That is about 1.59 mm at zoom 1 and 0.79 mm at zoom 2.
-        var tolerance = 6 / ((96 / 25.4) * designView.Zoom);
+        var tolerance = 6 / (Artwork.Dip * designView.Zoom);
         return Array.FindIndex(SelectionHandles(), h => (h - p).Length <= tolerance);
     }
     DesignObject? SelectAt(Point p, bool additive)

@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Window
         // Device pixels become millimetres at 96/25.4*Zoom pixels per mm, about 2.08 at zoom 0.55.
         // The inverted feed transform maps the point back to stock coordinates for hit-testing.
         // Remove returns false when the position was not excluded, so one click toggles it.
-        sheetView.MouseLeftButtonDown += (_,e)=>{ if(sheetView.Art==null)return; var p=e.GetPosition(sheetView); p=new Point(p.X/(96/25.4*sheetView.Zoom),p.Y/(96/25.4*sheetView.Zoom)); var transform=Plans.Feed(Job);transform.Invert();p=transform.Transform(p); var slots=Job.Stock.Positions();int index=slots.FindIndex(s=>new Rect(s.X,s.Y,s.Width,s.Height).Contains(p)); if(index>=0)Change(()=>{if(!Job.ExcludedPositions.Remove(index))Job.ExcludedPositions.Add(index);},true); };
+        sheetView.MouseLeftButtonDown += (_,e)=>{ if(sheetView.Art==null)return; var p=e.GetPosition(sheetView); p=new Point(p.X/(Artwork.Dip*sheetView.Zoom),p.Y/(Artwork.Dip*sheetView.Zoom)); var transform=Plans.Feed(Job);transform.Invert();p=transform.Transform(p); var slots=Job.Stock.Positions();int index=slots.FindIndex(s=>new Rect(s.X,s.Y,s.Width,s.Height).Contains(p)); if(index>=0)Change(()=>{if(!Job.ExcludedPositions.Remove(index))Job.ExcludedPositions.Add(index);},true); };
         return root;
     }
     private void RefreshPrint() {

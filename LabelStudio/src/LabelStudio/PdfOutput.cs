@@ -58,7 +58,7 @@ for(int pageIndex=0;pageIndex<(calibration?1:p.PageCount);pageIndex++){progress?
       target.Elements.SetInteger("/RequestedLabels",page.Labels.Count);
       using var graphics=XGraphics.FromPdfPage(target);
       // Everything below is in millimetres: 72/25.4 ≈ 2.835 points per mm.
-      graphics.ScaleTransform(72.0/25.4);
+      graphics.ScaleTransform(Artwork.Pt);
       foreach(var label in page.Labels){
         // Saving per label keeps each label's transform and clip from reaching the next label or
         // the page marks.

@@ -47,8 +47,7 @@ public static class ReviewInteraction
         var choices = buttons switch { MessageBoxButton.YesNo => new[] { MessageBoxResult.Yes, MessageBoxResult.No }, MessageBoxButton.YesNoCancel => new[] { MessageBoxResult.Yes, MessageBoxResult.No, MessageBoxResult.Cancel }, MessageBoxButton.OKCancel => new[] { MessageBoxResult.OK, MessageBoxResult.Cancel }, _ => new[] { MessageBoxResult.OK } };
         foreach (var choice in choices)
         {
-            var answer = choice;
-            var button = Button(DesktopLanguage.Translate(choice.ToString()), () => { result = answer; window.Close(); });
+            var button = Button(DesktopLanguage.Translate(choice.ToString()), () => { result = choice; window.Close(); });
             // Cancel, or a lone OK, takes both Esc and Enter, so Enter never confirms Yes. YesNo
             // has neither, so only the close box gives its default No.
             button.IsCancel = choice == MessageBoxResult.Cancel || choices.Length == 1;
