@@ -133,7 +133,7 @@ public sealed partial class MainWindow
           var art = Artwork.Page(plan, page, true);
           // Worked example: 210 × 297 at 150 dpi gives about 2.18 million, well under the 20
           // million cap.
-          if (art.Width * art.Height * (double)dpi * dpi / 645.16 > 20_000_000) throw new ArgumentException("Preview is too large. Reduce dpi.");
+          if (art.Width * art.Height * dpi * dpi / 645.16 > 20_000_000) throw new ArgumentException("Preview is too large. Reduce dpi.");
           return new { content = new[] { new { type = "image", mimeType = "image/png", data = Convert.ToBase64String(Artwork.Png(art, dpi)) } }, isError = false };
         }
       case "studio_export_pdf":

@@ -64,7 +64,7 @@ internal void VerifyLabelExamples(string path, List<string> checks)
   Check(LabelExampleGuide.Paragraphs.All(t=>code=="en"||Localisation.T(t)!=t)
    &&LabelExamples.Names.All(t=>code=="en"||Localisation.T(t)!=t),
     "Audience/scenarios/example names translated "+code);
-  FrameworkElement exactGallery=(FrameworkElement)((ContentControl)gallery).Content;
+  FrameworkElement exactGallery=(FrameworkElement)gallery.Content;
   // A fixed 780×700 layout at 96 DPI gives every language's PNG the same pixel size, whatever the
   // window size.
   exactGallery.Measure(new Size(780,700));

@@ -60,7 +60,7 @@ public static class ReviewInteraction
         // A modal restored under remote/software rendering can occasionally keep a stale offscreen
         // backing surface after its owner itself was redrawn. Force one post-close invalidation so
         // both controls and owner return to a complete, interactive frame before asynchronous work resumes.
-        if (owner?.IsVisible == true) owner.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, (Action)(() => { if (owner.IsVisible) { owner.InvalidateVisual(); owner.UpdateLayout(); } }));
+        if (owner?.IsVisible == true) owner.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, () => { if (owner.IsVisible) { owner.InvalidateVisual(); owner.UpdateLayout(); } });
         return result;
     }
 
@@ -84,7 +84,7 @@ public static class ReviewInteraction
                 return;
             }
             pending = true;
-            owner.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
+            owner.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, () =>
             {
                 // Close cannot be called from inside Closing, so the check runs later on the
                 // dispatcher. The accepted flag lets that second Close through, and if canLeave
@@ -92,7 +92,7 @@ public static class ReviewInteraction
                 try { if (canLeave()) { accepted = true; owner.Close(); } }
                 catch (Exception exception) { Show(owner, exception.Message, "Cannot close yet", MessageBoxButton.OK); }
                 finally { pending = false; }
-            }));
+            });
         };
     }
 
