@@ -347,5 +347,5 @@ public sealed partial class MainWindow : Window
         return path;
     }
 
-    private object ApiState() => new { version = "0.5.1", revision = Persistence.Fingerprint(Job), job = Job, folder = apiFolder };
+    private object ApiState() => new { version = Brand.Version, revision = Persistence.Fingerprint(Job), job = Job, folder = apiFolder };
 }

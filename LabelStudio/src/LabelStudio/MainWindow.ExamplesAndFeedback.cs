@@ -87,7 +87,7 @@ internal void VerifyLabelExamples(string path, List<string> checks)
  private string FeedbackFolder=>System.IO.Path.Combine(Persistence.Root,"Feedback");
 internal void InitializeFeedback(Menu menu)
 {
- menu.Items.Add(Item("If it only did…",()=>DesktopFeedback.Show(this,"PRINT LABEL STUDIO","0.5.1",FeedbackFolder),true));
+ menu.Items.Add(Item("If it only did…",()=>DesktopFeedback.Show(this,Brand.Name,Brand.Version,FeedbackFolder),true));
 }
 internal void VerifyFeedback(string path,List<string> checks)
 {
@@ -95,7 +95,7 @@ internal void VerifyFeedback(string path,List<string> checks)
  DesktopFeedback.VerifyDelivery(System.IO.Path.Combine(path,"feedback-delivery"));
  string job=Persistence.Fingerprint(Job);
  string text="If it only did: preserve café and my exact wording.\nSecond line";
- string stored=DesktopFeedback.Save(FeedbackFolder,"PRINT LABEL STUDIO","0.5.1","Examples",text);
+ string stored=DesktopFeedback.Save(FeedbackFolder,Brand.Name,Brand.Version,"Examples",text);
  FeedbackRecord record=JsonSerializer.Deserialize<FeedbackRecord>(System.IO.File.ReadAllText(stored));
  Check(record.Product=="PRINT LABEL STUDIO"&&record.Version=="0.5.1"&&record.Context=="Examples"&&record.Text==text&&record.Created<=DateTimeOffset.UtcNow,"Feedback durable record preserves product/version/context/exact Unicode wording");
  // The hash of the stored bytes shows that ResetPreferences leaves the feedback file byte-for-byte
@@ -106,13 +106,13 @@ internal void VerifyFeedback(string path,List<string> checks)
  int existing=System.IO.Directory.GetFiles(FeedbackFolder,"*.json").Length;
  bool blocked=false;
  // 20,001 characters must raise InvalidDataException without adding a *.json record.
- try{DesktopFeedback.Save(FeedbackFolder,"PRINT LABEL STUDIO","0.5.1","",new string('x',20001));}
+ try{DesktopFeedback.Save(FeedbackFolder,Brand.Name,Brand.Version,"",new string('x',20001));}
  catch(InvalidDataException){blocked=true;}
  Check(blocked&&System.IO.Directory.GetFiles(FeedbackFolder,"*.json").Length==existing,"Feedback length hold adds no incomplete record");
  // A file is created where the folder would be, so saving into it must raise IOException and leave
  // this file intact.
  string blockedFolder=System.IO.Path.Combine(path,"blocked-feedback");System.IO.File.WriteAllText(blockedFolder,"preserve");
- blocked=false;try{DesktopFeedback.Save(blockedFolder,"PRINT LABEL STUDIO","0.5.1","","draft retained");}
+ blocked=false;try{DesktopFeedback.Save(blockedFolder,Brand.Name,Brand.Version,"","draft retained");}
  catch(System.IO.IOException){blocked=true;}
  Check(blocked&&System.IO.File.ReadAllText(blockedFolder)=="preserve"&&System.IO.File.Exists(stored),"Feedback failure preserves existing records");
  foreach(bool fail in new[]{false,true})
@@ -140,7 +140,7 @@ internal void VerifyFeedback(string path,List<string> checks)
    }catch(Exception error){failure=error;}
   };
   automation.Start();
-  DesktopFeedback.Show(this,"PRINT LABEL STUDIO","0.5.1",target);
+  DesktopFeedback.Show(this,Brand.Name,Brand.Version,target);
   // Errors caught inside the tick are rethrown here, after the dialog returns, so they fail the
   // verification.
   if(failure!=null)throw failure;
