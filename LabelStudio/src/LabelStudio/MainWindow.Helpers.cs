@@ -15,7 +15,7 @@ public sealed partial class MainWindow {
  /// <summary>
  /// The comparison stops an undo step from being recorded when the text is unchanged.
  /// </summary>
- void TitleChanged(object a,RoutedEventArgs b){if(title.Text!=Job.Title)Change(()=>Job.Title=title.Text,true);}void SaveButton(){Save(false);}void SaveAs(){Save(true);}void Pref(){Localisation.Show(this);}
+ void TitleChanged(object sender,RoutedEventArgs e){if(title.Text!=Job.Title)Change(()=>Job.Title=title.Text,true);}void SaveButton(){Save(false);}void SaveAs(){Save(true);}void Pref(){Localisation.Show(this);}
  void Registration(){new RegistrationWindow{Owner=this}.ShowDialog();}
  async void LicenseCheck(){try{MessageBox.Show(this,LicensingClient.Describe(await LicensingClient.Refresh()),"PRINT LABEL STUDIO");}catch(Exception error){MessageBox.Show(this,error.Message,"PRINT LABEL STUDIO");}}
  void ManualButton(){new OperatorManualWindow("OPERATING-GUIDE.md","Detailed English reference"){Owner=this}.Show();}
@@ -25,25 +25,25 @@ public sealed partial class MainWindow {
  /// SelectionChanged bubbles up from combo boxes and lists inside the tabs, so only the tab
  /// control's own events count. Tab 0 has nothing to refresh.
  /// </summary>
- void Tabs(object a,System.Windows.Controls.SelectionChangedEventArgs e){if(e.Source!=tabs||refreshing)return;if(tabs.SelectedIndex==1)RefreshDesign();if(tabs.SelectedIndex==2)RefreshData();if(tabs.SelectedIndex==3)RefreshCalibration();if(tabs.SelectedIndex==4)RefreshPrint();}
+ void Tabs(object sender,System.Windows.Controls.SelectionChangedEventArgs e){if(e.Source!=tabs||refreshing)return;if(tabs.SelectedIndex==1)RefreshDesign();if(tabs.SelectedIndex==2)RefreshData();if(tabs.SelectedIndex==3)RefreshCalibration();if(tabs.SelectedIndex==4)RefreshPrint();}
  /// <summary>
  /// Modifiers must equal Control exactly, so Ctrl+Shift+S does not save. Undo and redo are skipped
  /// while a TextBox has focus so it keeps its own text undo.
  /// </summary>
- void Keys(object a,KeyEventArgs e){if(e.Key==Key.F1){Guide();e.Handled=true;}else if(Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.S){Save(false);e.Handled=true;}else if(Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.Z&&!(Keyboard.FocusedElement is TextBox)){Undo(false);e.Handled=true;}else if(Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.Y&&!(Keyboard.FocusedElement is TextBox)){Undo(true);e.Handled=true;}}
+ void Keys(object sender,KeyEventArgs e){if(e.Key==Key.F1){Guide();e.Handled=true;}else if(Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.S){Save(false);e.Handled=true;}else if(Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.Z&&!(Keyboard.FocusedElement is TextBox)){Undo(false);e.Handled=true;}else if(Keyboard.Modifiers==ModifierKeys.Control&&e.Key==Key.Y&&!(Keyboard.FocusedElement is TextBox)){Undo(true);e.Handled=true;}}
  /// <summary>
  /// A failure shows in the status bar rather than escaping the timer handler.
  /// </summary>
- void Auto(object a,EventArgs b){try{SaveRecovery();}catch(Exception x){status.Text="Autosave could not be written: "+x.Message;}}
+ void Auto(object sender,EventArgs e){try{SaveRecovery();}catch(Exception x){status.Text="Autosave could not be written: "+x.Message;}}
  /// <summary>
  /// The timer stops first so no autosave tick runs during shutdown. A failed recovery write is
  /// ignored so closing still goes ahead.
  /// </summary>
- void OnClosing(object a,System.ComponentModel.CancelEventArgs b){autosave.Stop();try{SaveRecovery();}catch{}StopApi();stockDb.Dispose();}
+ void OnClosing(object sender,System.ComponentModel.CancelEventArgs e){autosave.Stop();try{SaveRecovery();}catch{}StopApi();stockDb.Dispose();}
  /// <summary>
  /// The import notice is set after the startup message, so it replaces it when both apply.
  /// </summary>
- void OnLoaded(object a,RoutedEventArgs b){RefreshAll();if(startupMessage.Length>0)status.Text=startupMessage;if(stockDb.MigrationIssues().Count>0)status.Text="Some older stock files could not be imported; originals are unchanged. See Catalogue import report.";
+ void OnLoaded(object sender,RoutedEventArgs e){RefreshAll();if(startupMessage.Length>0)status.Text=startupMessage;if(stockDb.MigrationIssues().Count>0)status.Text="Some older stock files could not be imported; originals are unchanged. See Catalogue import report.";
  }internal static byte[] ConvertToStraightBgra(byte[] bytes){using var stream=new MemoryStream(bytes);var bitmap=new FormatConvertedBitmap(BitmapFrame.Create(stream,BitmapCreateOptions.PreservePixelFormat,BitmapCacheOption.OnLoad),PixelFormats.Bgra32,null,0);var pixels=new byte[bitmap.PixelWidth*bitmap.PixelHeight*4];bitmap.CopyPixels(pixels,bitmap.PixelWidth*4,0);return pixels;}
  /// <summary>
  /// Unlike Progress&lt;T&gt;, this calls the callback at once on the reporting thread, without
