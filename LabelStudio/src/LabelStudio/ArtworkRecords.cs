@@ -1,21 +1,4 @@
-using global::ZXing;
-using global::ZXing.Common;
-using Microsoft.Data.Sqlite;
-using Microsoft.Win32;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
-using SharedDesktop;
-using System.Data.Common;
-using System.Printing;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
-using PdfSharp.Pdf.Content;
-using PdfSharp.Drawing;
-using PdfSharp.Fonts;
-using System.IO.Compression;
 
 namespace LabelStudio;
 
