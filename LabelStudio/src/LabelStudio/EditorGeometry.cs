@@ -18,7 +18,7 @@ public static class EditorGeometry
     /// <summary>
     /// An empty sequence returns Rect.Empty.
     /// </summary>
-    public static Rect Bounds(IEnumerable<DesignObject> objects) { var result = Rect.Empty; foreach (var object_ in objects) result.Union(Bounds(object_)); return result; }
+    public static Rect Bounds(IEnumerable<DesignObject> objects) { var result = Rect.Empty; foreach (var o in objects) result.Union(Bounds(o)); return result; }
     /// <summary>
     /// Handles run clockwise from top-left (0 to 7), so (handle + 4) % 8 is always the opposite
     /// handle; Resize depends on this order.

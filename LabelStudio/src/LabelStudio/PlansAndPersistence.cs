@@ -32,16 +32,16 @@ public static class Plans
       if (j.Calibration.Applied && (j.Calibration.StockId != j.Stock.Id || j.Calibration.StockVersion != j.Stock.Version
          || Math.Abs(j.Calibration.SheetWidth - j.Stock.SheetWidth) > .001 || Math.Abs(j.Calibration.SheetHeight - j.Stock.SheetHeight) > .001 || j.Calibration.Orientation != FeedOrientation(j)))
          throw new ArgumentException("Calibration belongs to a different stock, version, sheet size or feed orientation. Choose a matching profile or reset calibration.");
-      var pp = j.Stock.Positions();
-      if (j.ExcludedPositions.Any(i => i < 0 || i >= pp.Count)) throw new ArgumentException("An excluded position is outside this stock.");
-      var usable = Enumerable.Range(0, pp.Count).Where(i => !j.ExcludedPositions.Contains(i)).ToList();
+      var positions = j.Stock.Positions();
+      if (j.ExcludedPositions.Any(i => i < 0 || i >= positions.Count)) throw new ArgumentException("An excluded position is outside this stock.");
+      var usable = Enumerable.Range(0, positions.Count).Where(i => !j.ExcludedPositions.Contains(i)).ToList();
       if (usable.Count == 0) throw new ArgumentException("Choose at least one sheet position.");
       var feed = Feed(j);
       // Positions are sorted by their centres after the feed rotation: top to bottom, then left to
       // right. Rounding Y to 4 decimals lets centres with tiny floating differences count as one
       // row and fall back to X.
-      usable = usable.OrderBy(i => Math.Round(feed.Transform(new Point(pp[i].X + pp[i].Width / 2, pp[i].Y + pp[i].Height / 2)).Y, 4))
-         .ThenBy(i => feed.Transform(new Point(pp[i].X + pp[i].Width / 2, pp[i].Y + pp[i].Height / 2)).X).ToList();
+      usable = usable.OrderBy(i => Math.Round(feed.Transform(new Point(positions[i].X + positions[i].Width / 2, positions[i].Y + positions[i].Height / 2)).Y, 4))
+         .ThenBy(i => feed.Transform(new Point(positions[i].X + positions[i].Width / 2, positions[i].Y + positions[i].Height / 2)).X).ToList();
       var plan = new JobPlan { Job = j };
       long rank = 0;
       int labelCount = 0;
