@@ -147,10 +147,9 @@ namespace LabelStudio
             stockDetails.Children.Add(UI.Text("Hardware qualification: pending. Make a plain-paper outline proof at actual size before using labels.", 13, true));
             foreach (var source in s.Sources)
             {
-                Uri url;
                 // Only http and https sources become buttons, and any other string is shown as
                 // text. url is declared inside the loop, so each button opens its own source.
-                if (Uri.TryCreate(source, UriKind.Absolute, out url) && (url.Scheme == "https" || url.Scheme == "http"))
+                if (Uri.TryCreate(source, UriKind.Absolute, out var url) && (url.Scheme == "https" || url.Scheme == "http"))
                     stockDetails.Children.Add(UI.Button("Open supplier source", () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true })));
                 else stockDetails.Children.Add(UI.Text("Source: " + source, 12));
             }
